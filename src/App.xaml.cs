@@ -38,5 +38,6 @@ public partial class App : Application
         // This runs after the PATH change, so the main window, which may load the bridge, already
         // sees the prepended folder.
         base.OnStartup(e);
+        new MainWindow().Show();
     }
 }

@@ -328,6 +328,7 @@ namespace AssWin
                 ClickButton(SprayRun_Click), SprayStageLabel, SprayStageSlider, SprayPlayButton,
                 ClickButton(SprayReroll_Click), CalibBtn, CalibPhoto, CalibNote);
             SprayExpander = new Expander { Content = SprayPanel };
+            Section.SetKey(SprayExpander, "spray");
 
             // image editing
             ToolOff = NewTool();
@@ -368,6 +369,7 @@ namespace AssWin
                     EditDriftLabel, EditDriftSlider, FlattenColorCheck, BrushSizeLabel, BrushSizeSlider,
                     BrushSmartCheck)
             };
+            Section.SetKey(EditExpander, "bearbeitung");
 
             var settings = Fill(new StackPanel(),
                 projectBar, SubstrateBox, WeavePanel, TolLabel, TolSlider, FormatBox, FormatDetail,
@@ -488,7 +490,7 @@ namespace AssWin
             LayerEditPanel = Fill(new StackPanel(),
                 LayerNameBox, LayerColorSwatch, LayerColorBox, RecipeBox, MasterUseCheck,
                 ClickButton(LayerUp_Click), ClickButton(LayerDown_Click));
-            LayerList = new ListBox();
+            LayerList = new ListBox { ItemTemplate = LayerRowTemplate() };
             LayerList.SelectionChanged += LayerList_SelectionChanged;
             var side = Fill(new StackPanel(),
                 FormatWarn, CardLayers, CardInfo, InfoFoils, InfoMotif, InfoTotal, InfoCutPath,

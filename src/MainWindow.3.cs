@@ -10,7 +10,7 @@ namespace AssWin;
 public partial class MainWindow : Window
 {
     // ── Settings persistence ─────────────────────────────────────────────────
-    private void Dirty()
+    private void UndoableChange()
     {
         // Skipped while settings are being restored.
         if (_restoring) return;
@@ -37,10 +37,10 @@ public partial class MainWindow : Window
 
     private static readonly string[] ConvertExt = { ".jpg", ".jpeg", ".jpe", ".jfif", ".bmp", ".tif", ".tiff", ".gif" };
 
-    private static void PdfNewPage(ref an a) { a.pdf.NewPage(); a.y = 40; }
+    private static void PdfNewPage(ref PdfPage a) { a.pdf.NewPage(); a.y = 40; }
     private static void PdfWriteWrapped(string s, [Optional, DefaultParameterValue(40d)] double x,
         [Optional, DefaultParameterValue(10d)] double size, [Optional, DefaultParameterValue(false)] bool bold,
-        [Optional] (double r, double g, double b)? col, [Optional, DefaultParameterValue(515d)] double width, ref an a)
+        [Optional] (double r, double g, double b)? col, [Optional, DefaultParameterValue(515d)] double width, ref PdfPage a)
     {
         foreach (var ln in Wrap(s, size, width))
         {

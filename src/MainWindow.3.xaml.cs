@@ -70,7 +70,7 @@ namespace AssWin
             try { c = (Color)ColorConverter.ConvertFromString(text); }
             catch { tb.Text = li.Hex; Status.Text = "Farbe nicht lesbar (Beispiel: #FF8800)"; return; }
 
-            var before = LayerRgb(idx);
+            (int R, int G, int B) before = LayerRgb(idx);
             // Only RGB is compared, so alpha is ignored. An unchanged colour pushes no undo entry.
             if (before.R == c.R && before.G == c.G && before.B == c.B) { tb.Text = li.Hex; return; }
 
@@ -88,6 +88,37 @@ namespace AssWin
                 () => { if (_hasResult) { Ass.ass_layer_set_color(_h, idx, nr, ng, nb);                   RefreshLayers(idx); } }
             ), 50);
             Status.Text = "Ebenenfarbe geändert";
+        }
+
+        // Row of LayerList: swatch, step, name box and colour box. RowBox_KeyDown tells the two
+        // boxes apart by their tooltip.
+        private DataTemplate LayerRowTemplate()
+        {
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var swatch = new FrameworkElementFactory(typeof(Border));
+            swatch.SetValue(FrameworkElement.WidthProperty, 16.0);
+            swatch.SetValue(FrameworkElement.HeightProperty, 16.0);
+            swatch.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Brush"));
+            row.AppendChild(swatch);
+            var step = new FrameworkElementFactory(typeof(TextBlock));
+            step.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Step"));
+            row.AppendChild(step);
+            row.AppendChild(RowBox("Title", "Name der Ebene", RowName_Commit));
+            row.AppendChild(RowBox("Hex", "Farbe (Hex)", RowColor_Commit));
+            return new DataTemplate { VisualTree = row };
+        }
+
+        private FrameworkElementFactory RowBox(string path, string tip, RoutedEventHandler commit)
+        {
+            var box = new FrameworkElementFactory(typeof(TextBox));
+            box.SetBinding(TextBox.TextProperty,
+                new System.Windows.Data.Binding(path) { Mode = System.Windows.Data.BindingMode.OneWay });
+            box.SetValue(FrameworkElement.ToolTipProperty, tip);
+            box.AddHandler(UIElement.GotFocusEvent, new RoutedEventHandler(RowBox_GotFocus));
+            box.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler(RowBox_KeyDown));
+            box.AddHandler(UIElement.LostFocusEvent, commit);
+            return box;
         }
         // ---------------- Layer order ----------------
 
@@ -127,7 +158,7 @@ namespace AssWin
             if (!_hasResult || n < 2) return;
 
             CommitSettings();
-            var before = Enumerable.Range(0, n).Select(LayerRgb).ToList();
+            List<(int R, int G, int B)> before = Enumerable.Range(0, n).Select(LayerRgb).ToList();
             Ass.ass_layer_sort_light_to_dark(_h);
             RefreshLayers(0);
             var after = Enumerable.Range(0, n).Select(LayerRgb).ToList();

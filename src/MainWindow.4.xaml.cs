@@ -208,6 +208,7 @@ public partial class MainWindow : Window
     private void UpdateSubstrateBackdrop()
     {
         if (SubstrateBox == null || ViewHost == null) return;
+        WeavePanel.Visibility = Tag(SubstrateBox) == "canvas" ? Visibility.Visible : Visibility.Collapsed;
         ViewHost.Background = SubstrateTexture.For(Tag(SubstrateBox));
     }
 
@@ -232,13 +233,6 @@ public partial class MainWindow : Window
         _current = CaptureSettings();
         UpdateUndoButtons();
     }
-
-    private sealed record SettingsState(
-        string MotifWidth, string FrameMargin, string Substrate, bool Bleach,
-        double K, double Bleed, double Clean, double Smooth, double BridgeW, string Style,
-        bool Split, bool Pass, string PassType, string PassSize, string HoleDia, string Overcut,
-        bool Engrave, bool Weed, string Preset, string Palette, bool Adhesive, string WeedGrid,
-        string WeedGap, bool Stable, double Span, string MaxBridge, string Tracer, string SubFoil);
 
     private SettingsState CaptureSettings() => new(
         MotifWidth: MotifWidth.Text, FrameMargin: FrameMargin.Text, Substrate: Tag(SubstrateBox),

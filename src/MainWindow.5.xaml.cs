@@ -281,67 +281,6 @@ namespace AssWin
 
         async void Workshop_Click(object sender, RoutedEventArgs e) => await RunWorkshopAsync();
 
-        /// <summary>Schichten und Kosten berechnen.</summary>
-        private async Task<bool> RunWorkshopAsync()
-        {
-            if (!_hasResult) return false;
-            var (mmW, mmH) = MotifMM();
-            // An overlay setup failure ends the run without a message.
-            if (Ass.ass_set_overlay(_h, OverlayMm.IsChecked == true ? 1 : 0) != 0) return false;
-
-            string erste = "";
-            // Only the first setup error is kept. The computation still runs, and this message
-            // takes precedence over the core's last error if no JSON comes back.
-            if (Ass.ass_set_paint_hard_mm2(_h, Math.Max(1, Num(PaintHardBox, 8))) != 0) erste = Ass.LastError();
-            if (erste == "" && Ass.ass_set_costs(_h, 1,
-                    Num(FoilPriceBox, 12), Num(HourlyBox, 30),
-                    Num(PaintPriceBox, 0.6)) != 0)
-                erste = Ass.LastError();
-            await Task.Run(() => Ass.ass_compute(_h));
-            // Drying is computed only when it will be shown; otherwise _drying is cleared below so
-            // no earlier result is displayed.
-            if (ShowDryingToggle.IsChecked == true) await Task.Run(() => Ass.ass_compute_drying(_h));
-
-            var json = Marshal.PtrToStringUTF8(Ass.ass_planner_json(_h));
-            if (string.IsNullOrEmpty(json))
-            {
-                _ws = null;
-                ShowFamilyOverlay();
-                MessageBox.Show(erste == "" ? Ass.LastError() : erste, "Kosten & Risiko",
-                                MessageBoxButton.OK, MessageBoxImage.Warning);
-                return false;
-            }
-            // Kosten und Anleitung getrennt, damit ein einzelner defekter Zweig
-            // nicht das gesamte Ergebnis unbrauchbar macht
-            double foil = 0, sec = 0, paint = 0;
-            string fehler = "";
-            try
-            {
-                using var doc = System.Text.Json.JsonDocument.Parse(json);
-                (_ws, foil, sec, paint) = CostReport.Parse(doc.RootElement);
-            }
-            catch (Exception ex) { fehler = ex.Message; }
-            // A parse failure leaves fehler set; when no plan results, the run returns false
-            // without a message.
-            if (_ws == null) return false;
-            _ws.TimeQuality = _ws.WorkMin > 0
-                ? "Richtwert fester Arbeitsgänge, noch nicht mit Versuchsruns gemessen"
-                : "kein Ausführungspfad gesetzt";
-            if (ShowDryingToggle.IsChecked != true) _drying = null;
-            ShowFamilyOverlay();
-
-            var preis = "";
-            if (Ass.ass_get_costs(_h, out double f, out double h, out double p, out double pr, out double hr) == 0)
-                preis = "\n\n" + Loc.T("Preise") + ": " + Loc.T("Folie") + " " + Fmt(f) + " · " + Loc.T("Schneiden") + " " + Fmt(h)
-                      + " · " + Loc.T("Farbe") + " " + Fmt(p) + " · " + Loc.T("harte Linien") + " " + Fmt(pr, "0.#") + " " + Loc.T("mm² je Packung")
-                      + " · " + Loc.T("Vorbereitung") + " " + Fmt(hr) + " Min./Familie";
-            WorkshopInfo.Text = CostReport.Summary(_ws, fehler) + preis;
-            // The per-animal figure is the family total divided by four.
-            CostInfo.Text = Loc.T("Folie") + " " + Fmt(foil) + " · " + Loc.T("Schneiden") + " " + Fmt(sec) + " · " + Loc.T("Farbe") + " " + Fmt(paint)
-                          + "\n" + Loc.T("Familie insgesamt") + " ≈ " + Fmt(foil + sec + paint) + " ≈ " + Fmt((foil + sec + paint) / 4, "0.##") + " " + Loc.T("je Tier");
-            return true;
-        }
-
         /// <summary>
         /// The first layer gets no overspray text. Ratios above 0.06 count as high and above 0.02
         /// as medium. The returned string, including its leading separator, is the Loc.T key.
@@ -379,30 +318,6 @@ namespace AssWin
             UpdateOverlay();
         }
 
-        private async void FixWeak_Click(object sender, RoutedEventArgs e)
-        {
-            if (!_hasResult) return;
-            // Stegdicke stabilisieren: Spitze plus ~0,3 mm Sprühabstand, in mm
-            double breite = Math.Max(1, Num(MotifWidth, 200));
-            double scale = breite / Math.Max(1, mm_w);
-            // Minimum land width is nozzle size plus 0.3 mm spray distance, scaled by motif width
-            // over mm_w.
-            double minLand = (SprayFanNozzle().nozzleMm + 0.3) * scale;
-            if (Ass.ass_set_min_span(_h, minLand) != 0)
-            {
-                MessageBox.Show(Ass.LastError(), Loc.T("Steg stabilisieren"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            // A result of zero or less from the computation is treated as failure here.
-            if (Ass.ass_compute(_h) <= 0)
-            {
-                MessageBox.Show(Ass.LastError(), Loc.T("Steg stabilisieren"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            await RefreshAfterComputeAsync();
-            Status.Text = Loc.T("Das Motiv wurde stabilisiert. Die Schichten werden in gemeinsamer Folienform gerechnet und geprüft.");
-        }
-
         // ---- Kosten & Familien-Aufteilung ------------------------------------
 
         /// <summary>Familie insgesamt und je Tier: Folie, Schneidzeit, Farbe.</summary>
@@ -428,8 +343,8 @@ namespace AssWin
             // Clears the text when there is no result or plan, so no stale costs remain.
             if (!_hasResult || _ws == null || CostInfo == null) { if (CostInfo != null) CostInfo.Text = ""; return; }
             var c = Costs();
-            CostInfo.Text = Loc.T("Folie ") + dp(c.foils) + " · " + Loc.T("Schneiden ") + dp(c.cutSec) + " · " + Loc.T("Farbe ") + dp(c.paint)
-                          + "\n" + Loc.T("Summe ≈ ") + dp(c.foils + c.cutSec + c.paint) + Loc.T(" je Motiv");
+            CostInfo.Text = Loc.T("Folie ") + D2(c.foils) + " · " + Loc.T("Schneiden ") + D2(c.cutSec) + " · " + Loc.T("Farbe ") + D2(c.paint)
+                          + "\n" + Loc.T("Summe ≈ ") + D2(c.foils + c.cutSec + c.paint) + Loc.T(" je Motiv");
         }
 
         /// <summary>Aufteilung großer Motive in Kacheln: Kachelzahl und Größe.</summary>

@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         long h = _h;
         double web = Math.Max(0.2, Num(MinWebBox, 1.2));
         SetBusy(true, "Schwachstellen werden behoben …");
-        int n = await Task.Run(() => Ass.ass_weaken_spots(h, web, widen ? 1 : 0));
+        int n = await Task.Run(() => Ass.ass_fix_weak(h, widen ? 1 : 0, web));
         SetBusy(false, "");
         if (n < 0) { WeakNote.Text = Ass.LastError(); return; }
         _dirty = true;

@@ -244,3 +244,10 @@ public class SectionInfoConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         => throw new NotSupportedException();
 }
+
+/// <summary>Ein Eintrag der Bereichsbeschreibung: Überschrift und Text.</summary>
+public class SectionInfoItem
+{
+    public string Title { get; set; } = "";
+    public string Text { get; set; } = "";
+}
