@@ -198,255 +198,272 @@ namespace AssWin
             Closed += Window_Closed;
             PreviewKeyDown += Window_PreviewKeyDown;
 
-            Status = new TextBlock();
-            Busy = new ProgressBar();
+            Status = new TextBlock { Text = "Bereit" };
+            Busy = Hidden(new ProgressBar());
             SettingsPanel = new Grid();
 
             // project bar
-            SaveButton = new Button();
+            SaveButton = new Button { Content = "Projekt speichern …" };
             SaveButton.Click += SaveProject_Click;
-            BridgeModeCheck = new ToggleButton();
+            BridgeModeCheck = new ToggleButton { Content = "Stege" };
             BridgeModeCheck.Checked += BridgeMode_Changed;
             BridgeModeCheck.Unchecked += BridgeMode_Changed;
-            ContourToggle = new ToggleButton();
+            ContourToggle = new ToggleButton { Content = "Vorschau: AN", IsChecked = true };
             ContourToggle.Click += ViewToggle_Click;
-            BridgeBackBtn = new Button();
+            BridgeBackBtn = new Button { Content = "Steg zurück" };
             BridgeBackBtn.Click += BridgeRemove_Click;
-            ColorsToggle = new ToggleButton();
+            ColorsToggle = new ToggleButton { Content = "Farben: AN", IsChecked = true };
             ColorsToggle.Click += ViewToggle_Click;
             var projectBar = Fill(new StackPanel { Orientation = Orientation.Horizontal },
-                ClickButton(OpenImage_Click), SaveButton, ClickButton(OpenProject_Click),
-                BridgeModeCheck, ContourToggle, BridgeBackBtn, ClickButton(ResetAll_Click), ColorsToggle);
+                ClickButton(OpenImage_Click, "Bild öffnen …"), SaveButton,
+                ClickButton(OpenProject_Click, "Projekt öffnen (.abstencil) …"), BridgeModeCheck, ContourToggle,
+                BridgeBackBtn, ClickButton(ResetAll_Click, "Reset"), ColorsToggle);
 
             // material and format
-            SubstrateBox = new ComboBox();
-            WeaveBox = new ComboBox();
-            WeavePanel = Fill(new StackPanel(), WeaveBox);
+            SubstrateBox = NewCombo(0, "white|Weiß", "black|Schwarz", "wood|Holz", "walnut|Nussbaum", "metal|Metall",
+                "canvas|Leinwand");
+            WeaveBox = NewCombo(SubstrateTexture.CanvasWeave, "0|Fein", "1|Mittel", "2|Grob");
+            WeavePanel = Fill(new StackPanel(), Caption("Gewebe"), WeaveBox);
             TolLabel = new TextBlock();
-            TolSlider = NewSlider(Tol_Changed);
+            TolSlider = NewSlider(Tol_Changed, 0, 20, 10);
             FormatBox = new ComboBox();
             FormatBox.SelectionChanged += Format_Changed;
-            FormatPortrait = new RadioButton();
+            FormatPortrait = new RadioButton { Content = "Hoch", IsChecked = true };
             FormatPortrait.Checked += Format_Changed;
-            FormatLandscape = new RadioButton();
+            FormatLandscape = new RadioButton { Content = "Quer" };
             FormatLandscape.Checked += Format_Changed;
             FormatSizeLabel = new TextBlock();
-            FormatDetail = Fill(new StackPanel(), FormatPortrait, FormatLandscape, FormatSizeLabel);
-            FormatW = new TextBox();
+            FormatDetail = Hidden(Fill(new StackPanel(), FormatPortrait, FormatLandscape, FormatSizeLabel));
+            FormatW = new TextBox { Text = "300" };
             FormatW.TextChanged += Format_TextChanged;
-            FormatH = new TextBox();
+            FormatH = new TextBox { Text = "400" };
             FormatH.TextChanged += Format_TextChanged;
-            FormatCustomPanel = Fill(new StackPanel(), FormatW, FormatH);
-            RemoveBgCheck = new CheckBox();
-            IllustrationCheck = new CheckBox();
+            FormatCustomPanel = Hidden(Fill(new StackPanel(), Caption("Breite × Höhe (mm):"), FormatW, FormatH));
+            RemoveBgCheck = new CheckBox { Content = "Hintergrund entfernen" };
+            IllustrationCheck = Hidden(new CheckBox { Content = "Illustrations-Modus", IsChecked = true });
             PresetBox = new ComboBox();
             PresetBox.SelectionChanged += Preset_Changed;
             PaletteBox = new ComboBox();
-            TracerBox = new ComboBox();
+            TracerBox = NewCombo(0, "smoothFit|Glatte Kurven (Bézier)", "polygon|Präzise (Polygone)");
 
             // tracing
             KLabel = new TextBlock();
-            KSlider = NewSlider(Slider_Changed);
-            SuggestButton = new Button();
+            KSlider = NewSlider(Slider_Changed, 1, 16, 4);
+            SuggestButton = new Button { Content = "Schichtanzahl empfehlen" };
             SuggestButton.Click += Suggest_Click;
             SugEco = ClickButton(SugPick_Click);
             SugBal = ClickButton(SugPick_Click);
             SugDet = ClickButton(SugPick_Click);
-            SuggestGrid = Fill(new UniformGrid(), SugEco, SugBal, SugDet);
+            SuggestGrid = Hidden(Fill(new UniformGrid(), SugEco, SugBal, SugDet));
             SmoothLabel = new TextBlock();
-            SmoothSlider = NewSlider(Slider_Changed);
+            SmoothSlider = NewSlider(Slider_Changed, 1, 10, 3);
             BleedLabel = new TextBlock();
-            BleedSlider = NewSlider(Slider_Changed);
+            BleedSlider = NewSlider(Slider_Changed, 0, 5, 1);
             CleanLabel = new TextBlock();
-            CleanSlider = NewSlider(Slider_Changed);
-            MotifWidth = new TextBox();
-            FrameMargin = new TextBox();
+            CleanSlider = NewSlider(Slider_Changed, 0, 10, 2);
+            MotifWidth = new TextBox { Text = "200" };
+            FrameMargin = new TextBox { Text = "20" };
 
             // bridges and cutting
             BridgeLabel = new TextBlock();
-            BridgeSlider = NewSlider(Slider_Changed);
-            StyleBox = new ComboBox();
-            StableCheck = new CheckBox();
+            BridgeSlider = NewSlider(Slider_Changed, 0, 20, 5);
+            StyleBox = NewCombo(0, "straight|Gerade", "curved|Gebogen", "tapered|Verjüngt");
+            StableCheck = new CheckBox { Content = "Stabile Stege", IsChecked = true };
             SpanLabel = new TextBlock();
-            SpanSlider = NewSlider(Slider_Changed);
-            MaxBridgeBox = new TextBox();
-            PassSize = new TextBox();
-            HoleDia = new TextBox();
-            Overcut = new TextBox();
-            SplitCheck = new CheckBox();
-            PassTypeBox = new ComboBox();
-            SubFoilBox = new ComboBox();
-            PassCheck = new CheckBox();
-            AdhesiveCheck = NewToggleCheck(Adhesive_Changed);
-            WeedCheck = new CheckBox();
-            WeedGrid = new TextBox();
-            WeedGap = new TextBox();
-            BleachCheck = new CheckBox();
-            EngraveCheck = new CheckBox();
+            SpanSlider = NewSlider(Slider_Changed, 30, 120, 60);
+            MaxBridgeBox = new TextBox { Text = "0" };
+            PassSize = new TextBox { Text = "10" };
+            HoleDia = new TextBox { Text = "8" };
+            Overcut = new TextBox { Text = "0.5" };
+            SplitCheck = new CheckBox { Content = "Teilung A/B (Split-Modus)", IsChecked = true };
+            PassTypeBox = NewCombo(1, "cross|Kreuz", "hole|Loch");
+            SubFoilBox = NewCombo(0, "1|Aus", "2", "3", "4", "5", "6", "7", "8");
+            PassCheck = new CheckBox { Content = "Passmarken setzen", IsChecked = true };
+            AdhesiveCheck = NewToggleCheck(Adhesive_Changed, "Klebefolien-Modus (eine Master-Folie)");
+            WeedCheck = new CheckBox { Content = "Weeding-Linien" };
+            WeedGrid = new TextBox { Text = "50" };
+            WeedGap = new TextBox { Text = "3" };
+            BleachCheck = new CheckBox { Content = "Bleach-Modus (dunkles Textil)" };
+            EngraveCheck = new CheckBox { Content = "Beschriftung gravieren", IsChecked = true };
 
             // presets and workshop
             UserPresetBox = new ComboBox();
-            PresetSaveBtn = ClickButton(PresetSave_Click);
-            PresetLoadBtn = ClickButton(PresetLoad_Click);
-            PresetDeleteBtn = ClickButton(PresetDelete_Click);
-            WorkshopBtn = ClickButton(Workshop_Click);
+            PresetSaveBtn = ClickButton(PresetSave_Click, "Speichern …");
+            PresetLoadBtn = ClickButton(PresetLoad_Click, "Laden");
+            PresetDeleteBtn = ClickButton(PresetDelete_Click, "Löschen");
+            WorkshopBtn = ClickButton(Workshop_Click, "Werkstatt analysieren");
             WorkshopInfo = new TextBlock();
             WorkshopPanel = Fill(new StackPanel(), WorkshopBtn, WorkshopInfo);
-            MinWebBox = new TextBox();
-            WeakShowCheck = NewToggleCheck(WorkOv_Changed);
+            MinWebBox = new TextBox { Text = "1.2" };
+            WeakShowCheck = NewToggleCheck(WorkOv_Changed, "Schwachstellen im Bild zeigen");
             WeakNote = new TextBlock();
-            FoilPriceBox = new TextBox();
-            HourlyBox = new TextBox();
-            PaintPriceBox = new TextBox();
+            FoilPriceBox = new TextBox { Text = "12" };
+            HourlyBox = new TextBox { Text = "30" };
+            PaintPriceBox = new TextBox { Text = "0.6" };
             CostInfo = new TextBlock();
-            TileBedW = new TextBox();
-            TileBedH = new TextBox();
-            TileOvBox = new TextBox();
-            TileShowCheck = NewToggleCheck(WorkOv_Changed);
+            TileBedW = new TextBox { Text = "600" };
+            TileBedH = new TextBox { Text = "900" };
+            TileOvBox = new TextBox { Text = "10" };
+            TileShowCheck = NewToggleCheck(WorkOv_Changed, "Kachelraster im Bild zeigen");
             TileInfo = new TextBlock();
 
             // spray simulation
             SprayGunBox = new ComboBox();
             SprayGunBox.SelectionChanged += SprayGun_Changed;
             SpraySoftLabel = new TextBlock();
-            SpraySoftSlider = NewSlider(SpraySlider_Changed);
+            SpraySoftSlider = NewSlider(SpraySlider_Changed, 1, 12, 6);
             SprayGrainLabel = new TextBlock();
-            SprayGrainSlider = NewSlider(SpraySlider_Changed);
+            SprayGrainSlider = NewSlider(SpraySlider_Changed, 0, 1, 0.5, 0.05);
             SpraySpatterLabel = new TextBlock();
-            SpraySpatterSlider = NewSlider(SpraySlider_Changed);
+            SpraySpatterSlider = NewSlider(SpraySlider_Changed, 0, 1, 0.5, 0.05);
             SprayFlowLabel = new TextBlock();
-            SprayFlowSlider = NewSlider(SpraySlider_Changed);
+            SprayFlowSlider = NewSlider(SpraySlider_Changed, 0.3, 1, 0.65, 0.05);
             SprayStageLabel = new TextBlock();
-            SprayStageSlider = NewSlider(SprayStage_Changed);
-            SprayPlayButton = ClickButton(SprayPlay_Click);
-            CalibBtn = ClickButton(SprayCalib_Click);
+            SprayStageSlider = NewSlider(SprayStage_Changed, 0, 1, 0);
+            SprayPlayButton = ClickButton(SprayPlay_Click, "▶ Abspielen");
+            CalibBtn = ClickButton(SprayCalib_Click, "Foto laden & kalibrieren …");
             CalibPhoto = new Image();
             CalibNote = new TextBlock();
             SprayPanel = Fill(new StackPanel(),
-                SprayGunBox, SpraySoftLabel, SpraySoftSlider, SprayGrainLabel, SprayGrainSlider,
+                Caption("Pistole"), SprayGunBox, SpraySoftLabel, SpraySoftSlider, SprayGrainLabel, SprayGrainSlider,
                 SpraySpatterLabel, SpraySpatterSlider, SprayFlowLabel, SprayFlowSlider,
-                ClickButton(SprayRun_Click), SprayStageLabel, SprayStageSlider, SprayPlayButton,
-                ClickButton(SprayReroll_Click), CalibBtn, CalibPhoto, CalibNote);
-            SprayExpander = new Expander { Content = SprayPanel };
+                ClickButton(SprayRun_Click, "Simulation berechnen und zeigen"), SprayStageLabel, SprayStageSlider,
+                SprayPlayButton, ClickButton(SprayReroll_Click, "🎲 Neu würfeln"), CalibBtn, CalibPhoto, CalibNote);
+            SprayExpander = new Expander { Header = "Sprüh-Simulation", Content = SprayPanel };
             Section.SetKey(SprayExpander, "spray");
 
             // image editing
-            ToolOff = NewTool();
-            ToolFlatten = NewTool();
-            ToolBrush = NewTool();
-            ToolReplace = NewTool();
-            ToolFamily = NewTool();
-            ToolPick = NewTool();
-            FamHue = new RadioButton();
+            ToolOff = NewTool("Aus (Zoom und Verschieben)", true);
+            ToolFlatten = NewTool("Fläche glätten");
+            ToolBrush = NewTool("Pinsel");
+            ToolReplace = NewTool("Farbe ersetzen");
+            ToolFamily = NewTool("Farbfamilie (alle Töne einer Farbe)");
+            ToolPick = NewTool("Pipette (Farbe aus dem Bild)");
+            FamHue = new RadioButton { Content = "Farbton (hell bis dunkel)", IsChecked = true };
             FamHue.Checked += Family_Opt;
-            FamSim = new RadioButton();
+            FamSim = new RadioButton { Content = "Ähnlich (nahe an der Farbe)" };
             FamSim.Checked += Family_Opt;
-            FamConn = NewToggleCheck(Family_Opt);
+            FamConn = NewToggleCheck(Family_Opt, "Nur zusammenhängend", true);
             FamTolLabel = new TextBlock();
-            FamTolSlider = NewSlider(FamTol_Changed);
-            FamColorCheck = new CheckBox();
-            FamCount = new TextBlock();
-            FamApplyBtn = ClickButton(FamApply_Click);
-            FamilyPanel = Fill(new StackPanel(),
+            FamTolSlider = NewSlider(FamTol_Changed, 0, 60, 30);
+            FamColorCheck = new CheckBox { Content = "Mit gewählter Farbe füllen (sonst ein Ton)" };
+            FamCount = new TextBlock { Text = "Ins Bild klicken" };
+            FamApplyBtn = ClickButton(FamApply_Click, "Anwenden");
+            FamilyPanel = Hidden(Fill(new StackPanel(),
                 FamHue, FamSim, FamConn, FamTolLabel, FamTolSlider, FamColorCheck, FamCount,
-                FamApplyBtn, ClickButton(FamDiscard_Click));
-            EditColorBox = new TextBox();
+                FamApplyBtn, ClickButton(FamDiscard_Click, "Verwerfen")));
+            EditColorBox = new TextBox { Text = "#FF0000" };
             EditColorBox.TextChanged += EditColor_Changed;
-            EditColorSwatch = new Border();
+            EditColorSwatch = new Border { Height = 16, Background = System.Windows.Media.Brushes.Red };
             EditTolLabel = new TextBlock();
-            EditTolSlider = NewSlider(Slider_Changed);
+            EditTolSlider = NewSlider(Slider_Changed, 0, 50, 25);
             EditDriftLabel = new TextBlock();
-            EditDriftSlider = NewSlider(Slider_Changed);
-            FlattenColorCheck = new CheckBox();
+            EditDriftSlider = NewSlider(Slider_Changed, 0, 30, 15);
+            FlattenColorCheck = new CheckBox { Content = "Glätten mit gewählter Farbe (sonst Mittelwert)" };
             BrushSizeLabel = new TextBlock();
-            BrushSizeSlider = NewSlider(Slider_Changed);
-            BrushSmartCheck = new CheckBox();
-            var tools = Fill(new StackPanel(), ToolOff, ToolFlatten, ToolBrush, ToolReplace, ToolFamily, ToolPick);
+            BrushSizeSlider = NewSlider(Slider_Changed, 1, 50, 25);
+            BrushSmartCheck = new CheckBox { Content = "Pinsel nur auf ähnliche Farbe (Toleranz oben)" };
+            var tools = Fill(new StackPanel(), Caption("Werkzeug (wirkt im Bild, rechte Maustaste = Verschieben)"),
+                ToolOff, ToolFlatten, ToolBrush, ToolReplace, ToolFamily, ToolPick);
             EditExpander = new Expander
             {
+                Header = "Bildbearbeitung",
                 Content = Fill(new StackPanel(),
-                    tools, FamilyPanel, EditColorBox, EditColorSwatch, EditTolLabel, EditTolSlider,
+                    tools, FamilyPanel, Caption("Farbe (Hex)"), EditColorBox, EditColorSwatch, EditTolLabel, EditTolSlider,
                     EditDriftLabel, EditDriftSlider, FlattenColorCheck, BrushSizeLabel, BrushSizeSlider,
                     BrushSmartCheck)
             };
             Section.SetKey(EditExpander, "bearbeitung");
 
             var settings = Fill(new StackPanel(),
-                projectBar, SubstrateBox, WeavePanel, TolLabel, TolSlider, FormatBox, FormatDetail,
-                FormatCustomPanel, RemoveBgCheck, IllustrationCheck, PresetBox, ClickButton(Materials_Click),
-                PaletteBox, ClickButton(Palettes_Click), TracerBox, KLabel, KSlider, SuggestButton,
-                SuggestGrid, SmoothLabel, SmoothSlider, BleedLabel, BleedSlider, CleanLabel, CleanSlider,
-                MotifWidth, FrameMargin, BridgeLabel, BridgeSlider, StyleBox, StableCheck, SpanLabel,
-                SpanSlider, MaxBridgeBox, PassSize, HoleDia, Overcut, SplitCheck, PassTypeBox, SubFoilBox,
-                PassCheck, AdhesiveCheck, WeedCheck, WeedGrid, WeedGap, BleachCheck, EngraveCheck,
-                ClickButton(LayerSort_Click), UserPresetBox, PresetSaveBtn, PresetLoadBtn, PresetDeleteBtn,
-                WorkshopPanel, MinWebBox, WeakShowCheck, ClickButton(FixWeak_Click), ClickButton(FixWeak_Click),
-                WeakNote, FoilPriceBox, HourlyBox, PaintPriceBox, CostInfo, TileBedW, TileBedH, TileOvBox,
-                TileShowCheck, TileInfo, ClickButton(TilesExport_Click), ClickButton(Report_Click),
-                ClickButton(PngSeries_Click), ClickButton(Batch_Click), SprayExpander, EditExpander);
+                projectBar, Caption("Malgrund"), SubstrateBox, WeavePanel, TolLabel, TolSlider, Caption("Format"),
+                FormatBox, FormatDetail, FormatCustomPanel, RemoveBgCheck, IllustrationCheck, Caption("Materialprofil"),
+                PresetBox, ClickButton(Materials_Click, "Materialprofile bearbeiten …"), Caption("Farbpalette (Farbnamen)"),
+                PaletteBox, ClickButton(Palettes_Click, "Paletten verwalten …"), Caption("Vektorisierung"), TracerBox,
+                KLabel, KSlider, SuggestButton, SuggestGrid, SmoothLabel, SmoothSlider, BleedLabel, BleedSlider,
+                CleanLabel, CleanSlider, Caption("Motivbreite (mm)"), MotifWidth, Caption("Rahmen (mm)"), FrameMargin,
+                BridgeLabel, BridgeSlider, Caption("Steg-Stil"), StyleBox, StableCheck, SpanLabel, SpanSlider,
+                Caption("Max. Steglänge (mm, 0 = unbegrenzt)"), MaxBridgeBox, Caption("Größe (mm)"), PassSize,
+                Caption("Lochdurchmesser (mm)"), HoleDia, Caption("Überschnitt (mm)"), Overcut, SplitCheck,
+                Caption("Passmarken-Art"), PassTypeBox, Caption("Folien je Teil"), SubFoilBox, PassCheck,
+                AdhesiveCheck, WeedCheck, Caption("Raster der Weeding-Linien (mm, 10 bis 200)"), WeedGrid,
+                Caption("Abstand an Konturen (mm, 0,5 bis 10)"), WeedGap, BleachCheck, EngraveCheck,
+                ClickButton(LayerSort_Click, "Reihenfolge: hell → dunkel"), Caption("Voreinstellungen"), UserPresetBox,
+                PresetSaveBtn, PresetLoadBtn, PresetDeleteBtn, WorkshopPanel, Caption("Mindest-Stegbreite (mm)"),
+                MinWebBox, WeakShowCheck, ClickButton(WorkshopAccept, "Verschmelzen"),
+                ClickButton(WorkshopAccept, "Verbreitern", "widen"), WeakNote, Caption("Folie (€ je m²)"), FoilPriceBox,
+                Caption("Stundensatz Schneiden (€ je Stunde)"), HourlyBox, Caption("Farbe (€ je ml)"), PaintPriceBox,
+                CostInfo, Caption("Plotterbett Breite (mm)"), TileBedW, Caption("Plotterbett Höhe (mm)"), TileBedH,
+                Caption("Überlappung der Kacheln (mm)"), TileOvBox, TileShowCheck, TileInfo,
+                ClickButton(TilesExport_Click, "Kacheln exportieren …"), ClickButton(Report_Click, "Projekt-Bericht (PDF) …"),
+                ClickButton(PngSeries_Click, "PNG-Serie …"), ClickButton(Batch_Click, "Stapel-Export …"), SprayExpander,
+                EditExpander);
             SettingsPanel.Children.Add(new ScrollViewer { Content = settings });
 
             // header
-            LangBox = new ComboBox();
+            LangBox = NewCombo(0, "de|Deutsch", "en|English");
             LangBox.SelectionChanged += Lang_Changed;
-            HelpButton = ClickButton(Help_Click);
+            HelpButton = ClickButton(Help_Click, "Hilfe ▾");
             HelpButton.ContextMenu = new ContextMenu();
-            HelpButton.ContextMenu.Items.Add(NewMenuItem(HelpManual_Click));
-            HelpButton.ContextMenu.Items.Add(NewMenuItem(HelpInfoOn_Click));
-            HelpButton.ContextMenu.Items.Add(NewMenuItem(HelpInfoOff_Click));
-            CardExport = new TextBlock();
-            ComputeButton = ClickButton(Compute_Click);
-            DemoBanner = new Border();
-            ExportButton = ClickButton(Export_Click);
+            HelpButton.ContextMenu.Items.Add(NewMenuItem(HelpManual_Click, "Bedienungsanleitung (PDF) …"));
+            HelpButton.ContextMenu.Items.Add(NewMenuItem(HelpInfoOn_Click, "Alle Beschreibungen einblenden"));
+            HelpButton.ContextMenu.Items.Add(NewMenuItem(HelpInfoOff_Click, "Alle Beschreibungen ausblenden"));
+            CardExport = new TextBlock { Text = "Übergabe & Export" };
+            ComputeButton = ClickButton(Compute_Click, "Berechnen");
+            DemoBanner = Hidden(new Border { Child = new TextBlock { Text = "Demo-Version – Export nur in der Vollversion" } });
+            ExportButton = ClickButton(Export_Click, "Exportieren (SVG + DXF + Job-Sheet) …");
             var header = Fill(new StackPanel { Orientation = Orientation.Horizontal },
-                LangBox, HelpButton, CardExport, ComputeButton, DemoBanner, ExportButton);
+                Caption("Sprache / Language"), LangBox, HelpButton, CardExport, ComputeButton, DemoBanner, ExportButton);
 
             // view bar
-            ZoomLabel = new TextBlock();
-            PartBCheck = NewToggleCheck(Part_Changed);
-            PartPick = new ComboBox();
+            ZoomLabel = new TextBlock { Text = "100 %" };
+            PartBCheck = NewToggleCheck(Part_Changed, "Teil B anzeigen");
+            PartPick = Hidden(new ComboBox { ToolTip = "Zeigt nur eine Teilfolie der aktiven Ebene (Folien je Teil)." });
             PartPick.SelectionChanged += PartPick_Changed;
             LayerHeaderText = new TextBlock();
-            UndoButton = ClickButton(Undo_Click);
-            RedoButton = ClickButton(Redo_Click);
-            FormatToggle = new ToggleButton();
+            UndoButton = ClickButton(Undo_Click, "Rückgängig");
+            RedoButton = ClickButton(Redo_Click, "Wiederholen");
+            FormatToggle = new ToggleButton { Content = "Format" };
             FormatToggle.Click += FormatToggle_Click;
-            CompareToggle = new ToggleButton();
+            CompareToggle = new ToggleButton { Content = "Vorher/Nachher" };
             CompareToggle.Click += Opt_Changed;
-            CompareSlider = NewSlider(Opt_SliderChanged);
-            RulerToggle = new ToggleButton();
+            CompareSlider = Hidden(NewSlider(Opt_SliderChanged, 0, 100, 50));
+            RulerToggle = new ToggleButton { Content = "Lineale" };
             RulerToggle.Click += Opt_Changed;
-            RulerFrame = new CheckBox();
+            RulerFrame = Hidden(new CheckBox { Content = "inkl. Rahmen" });
             RulerFrame.Click += Opt_Changed;
-            ThinToggle = new ToggleButton();
+            ThinToggle = new ToggleButton { Content = "Dünne Stege" };
             ThinToggle.Click += Opt_Changed;
-            ThinSlider = NewSlider(Opt_SliderChanged);
-            ThinLabel = new TextBlock();
-            CumToggle = new ToggleButton();
+            ThinSlider = Hidden(NewSlider(Opt_SliderChanged, 0.5, 2.5, 1.5, 0.1));
+            ThinLabel = Hidden(new TextBlock());
+            CumToggle = new ToggleButton { Content = "Aufbau (1..N)" };
             CumToggle.Click += Opt_Changed;
-            OpacitySlider = NewSlider(Opt_SliderChanged);
-            OpacityLabel = new TextBlock();
-            ScrollZoomCheck = new CheckBox();
-            PipetteBtn = new ToggleButton();
+            OpacitySlider = NewSlider(Opt_SliderChanged, 0, 100, 50);
+            OpacityLabel = new TextBlock { Text = "50 %" };
+            ScrollZoomCheck = new CheckBox { Content = "Scrollen = Zoom", IsChecked = true };
+            PipetteBtn = new ToggleButton { Content = "Pipette" };
             PipetteBtn.Click += PipetteBtn_Click;
-            MaskAddBtn = new ToggleButton();
+            MaskAddBtn = new ToggleButton { Content = "+ Motiv" };
             MaskAddBtn.Click += MaskBtn_Click;
-            MaskSubBtn = new ToggleButton();
+            MaskSubBtn = new ToggleButton { Content = "− Hintergrund" };
             MaskSubBtn.Click += MaskBtn_Click;
-            MaskSizeSlider = NewSlider(MaskSize_Changed);
-            MaskSizeLabel = new TextBlock();
-            MaskSizeBox = Fill(new StackPanel { Orientation = Orientation.Horizontal }, MaskSizeSlider, MaskSizeLabel);
-            MaskResetBtn = ClickButton(MaskReset_Click);
-            MaskPanel = Fill(new StackPanel { Orientation = Orientation.Horizontal },
-                MaskAddBtn, MaskSubBtn, MaskSizeBox, MaskResetBtn);
-            CutSimBtn = new ToggleButton();
+            MaskSizeSlider = NewSlider(MaskSize_Changed, 5, 55, 30);
+            MaskSizeLabel = new TextBlock { Text = "30" };
+            MaskSizeBox = Hidden(Fill(new StackPanel { Orientation = Orientation.Horizontal },
+                Caption("Größe:"), MaskSizeSlider, MaskSizeLabel));
+            MaskResetBtn = Hidden(ClickButton(MaskReset_Click, "Zurücksetzen"));
+            MaskPanel = Hidden(Fill(new StackPanel { Orientation = Orientation.Horizontal },
+                Caption("Maske:"), MaskAddBtn, MaskSubBtn, MaskSizeBox, MaskResetBtn));
+            CutSimBtn = new ToggleButton { Content = "▶ Schnittsimulation" };
             CutSimBtn.Click += CutSim_Click;
             var viewBar = Fill(new WrapPanel(),
-                ClickButton(ZoomIn_Click), ClickButton(ZoomOut_Click), ZoomLabel, ClickButton(Zoom100_Click),
-                PartBCheck, PartPick, LayerHeaderText, UndoButton, RedoButton, FormatToggle, CompareToggle,
-                CompareSlider, RulerToggle, RulerFrame, ThinToggle, ThinSlider, ThinLabel, CumToggle,
-                OpacitySlider, OpacityLabel, ScrollZoomCheck, ClickButton(ShowOriginal_Click), PipetteBtn,
-                ClickButton(EditImageBtn_Click), MaskPanel, CutSimBtn, ClickButton(SprayBtn_Click));
+                ClickButton(ZoomIn_Click, "+"), ClickButton(ZoomOut_Click, "−"), ZoomLabel,
+                ClickButton(Zoom100_Click, "100 %"), PartBCheck, PartPick, LayerHeaderText, UndoButton, RedoButton,
+                FormatToggle, CompareToggle, CompareSlider, RulerToggle, RulerFrame, ThinToggle, ThinSlider, ThinLabel,
+                CumToggle, Caption("Deckung:"), OpacitySlider, OpacityLabel, ScrollZoomCheck,
+                ClickButton(ShowOriginal_Click, "Originalbild zeigen"), PipetteBtn,
+                ClickButton(EditImageBtn_Click, "Bild bearbeiten"), MaskPanel, CutSimBtn,
+                ClickButton(SprayBtn_Click, "▶ Sprüh-Simulation"));
 
             // preview with overlays
             Preview = new Image();
@@ -466,11 +483,11 @@ namespace AssWin
             ViewHost.MouseMove += View_Move;
             ViewHost.MouseRightButtonDown += View_RightDown;
             ViewHost.MouseRightButtonUp += View_RightUp;
-            FormatWarn = new TextBlock();
+            FormatWarn = Hidden(new TextBlock());
 
             // info cards and layers
-            CardLayers = new TextBlock();
-            CardInfo = new TextBlock();
+            CardLayers = new TextBlock { Text = "Schichten-Reihenfolge" };
+            CardInfo = new TextBlock { Text = "Projekt- & Zuschnitt-Daten" };
             InfoFoils = new TextBlock();
             InfoMotif = new TextBlock();
             InfoTotal = new TextBlock();
@@ -480,21 +497,24 @@ namespace AssWin
             LayerNameBox = new TextBox();
             LayerNameBox.KeyDown += LayerBox_KeyDown;
             LayerNameBox.LostFocus += LayerName_Commit;
-            LayerColorSwatch = new Border();
+            LayerColorSwatch = new Border { Height = 16 };
             LayerColorBox = new TextBox();
             LayerColorBox.KeyDown += LayerBox_KeyDown;
             LayerColorBox.LostFocus += LayerColor_Commit;
             RecipeBox = new TextBox();
             RecipeBox.LostFocus += Recipe_Commit;
-            MasterUseCheck = NewToggleCheck(MasterUse_Changed);
+            MasterUseCheck = Hidden(NewToggleCheck(MasterUse_Changed, "In Master-Folie verwenden"));
             LayerEditPanel = Fill(new StackPanel(),
-                LayerNameBox, LayerColorSwatch, LayerColorBox, RecipeBox, MasterUseCheck,
-                ClickButton(LayerUp_Click), ClickButton(LayerDown_Click));
+                Caption("Ebene bearbeiten"), Caption("Name der Ebene"), LayerNameBox, LayerColorSwatch,
+                Caption("Farbe (Hex)"), LayerColorBox, Caption("Rezept (Jobsheet)"), RecipeBox, MasterUseCheck,
+                ClickButton(LayerUp_Click, "▲ Nach oben"), ClickButton(LayerDown_Click, "▼ Nach unten"));
             LayerList = new ListBox { ItemTemplate = LayerRowTemplate() };
             LayerList.SelectionChanged += LayerList_SelectionChanged;
             var side = Fill(new StackPanel(),
-                FormatWarn, CardLayers, CardInfo, InfoFoils, InfoMotif, InfoTotal, InfoCutPath,
-                InfoCutTime, InfoMaterial, LayerEditPanel, LayerList);
+                FormatWarn, CardLayers, CardInfo, Caption("Anzahl Folien:"), InfoFoils, Caption("Motivgröße:"), InfoMotif,
+                Caption("Gesamtgröße (inkl. Rahmen):"), InfoTotal, Caption("Schnittweg gesamt:"), InfoCutPath,
+                Caption("Geschätzte Schneidezeit:"), InfoCutTime, Caption("Material-Profil:"), InfoMaterial,
+                LayerEditPanel, LayerList);
 
             var work = new DockPanel();
             DockPanel.SetDock(header, Dock.Top);
@@ -520,19 +540,23 @@ namespace AssWin
             return panel;
         }
 
-        private static Button ClickButton(RoutedEventHandler handler)
+        private static Button ClickButton(RoutedEventHandler handler, string text = null, object tag = null)
         {
-            var button = new Button();
+            var button = new Button { Content = text, Tag = tag };
             button.Click += handler;
             return button;
         }
 
         /// <summary>
-        /// ValueChanged also fires when code sets Value, not only when the user drags.
+        /// ValueChanged also fires when code sets Value, not only when the user drags. Range and
+        /// start value are set before the handler is attached, so it does not run for them.
+        /// Dragging snaps to multiples of step.
         /// </summary>
-        private static Slider NewSlider(RoutedPropertyChangedEventHandler<double> handler)
+        private static Slider NewSlider(RoutedPropertyChangedEventHandler<double> handler,
+            double min, double max, double value, double step = 1)
         {
-            var slider = new Slider();
+            var slider = new Slider { Minimum = min, Maximum = max, Value = value,
+                                      TickFrequency = step, IsSnapToTickEnabled = true };
             slider.ValueChanged += handler;
             return slider;
         }
@@ -541,19 +565,44 @@ namespace AssWin
         /// One handler runs for both Checked and Unchecked, so it has to read IsChecked rather than
         /// assume a direction.
         /// </summary>
-        private static CheckBox NewToggleCheck(RoutedEventHandler handler)
+        private static CheckBox NewToggleCheck(RoutedEventHandler handler, string text, bool on = false)
         {
-            var check = new CheckBox();
+            var check = new CheckBox { Content = text, IsChecked = on };
             check.Checked += handler;
             check.Unchecked += handler;
             return check;
         }
 
-        private static MenuItem NewMenuItem(RoutedEventHandler handler)
+        private static MenuItem NewMenuItem(RoutedEventHandler handler, string header)
         {
-            var item = new MenuItem();
+            var item = new MenuItem { Header = header };
             item.Click += handler;
             return item;
+        }
+
+        /// <summary>
+        /// Items are "tag|text", or one word that serves as both. Selecting happens before the
+        /// caller attaches SelectionChanged.
+        /// </summary>
+        private static ComboBox NewCombo(int selected, params string[] items)
+        {
+            var box = new ComboBox();
+            foreach (var item in items)
+            {
+                var parts = item.Split('|');
+                box.Items.Add(new ComboBoxItem { Tag = parts[0], Content = parts[^1] });
+            }
+            box.SelectedIndex = selected;
+            return box;
+        }
+
+        private static TextBlock Caption(string text) => new TextBlock { Text = text };
+
+        /// <summary>For elements that an Update… method shows only when they apply.</summary>
+        private static T Hidden<T>(T element) where T : UIElement
+        {
+            element.Visibility = Visibility.Collapsed;
+            return element;
         }
 
         /// <summary>
@@ -561,9 +610,9 @@ namespace AssWin
         /// all of them share the tools panel. Only Checked is wired, so Tool_Changed runs for the
         /// newly chosen tool and never for the one being cleared.
         /// </summary>
-        private RadioButton NewTool()
+        private RadioButton NewTool(string text, bool on = false)
         {
-            var tool = new RadioButton();
+            var tool = new RadioButton { Content = text, IsChecked = on };
             tool.Checked += Tool_Changed;
             return tool;
         }
