@@ -342,8 +342,13 @@ namespace AssWin
         {
             // Clears the text when there is no result or plan, so no stale costs remain.
             if (!_hasResult || _ws == null || CostInfo == null) { if (CostInfo != null) CostInfo.Text = ""; return; }
+            CostInfo.Text = CostText();
+        }
+
+        private string CostText()
+        {
             var c = Costs();
-            CostInfo.Text = Loc.T("Folie ") + D2(c.foils) + " · " + Loc.T("Schneiden ") + D2(c.cutSec) + " · " + Loc.T("Farbe ") + D2(c.paint)
+            return Loc.T("Folie ") + D2(c.foils) + " · " + Loc.T("Schneiden ") + D2(c.cutSec) + " · " + Loc.T("Farbe ") + D2(c.paint)
                           + "\n" + Loc.T("Summe ≈ ") + D2(c.foils + c.cutSec + c.paint) + Loc.T(" je Motiv");
         }
 

@@ -81,9 +81,7 @@ public partial class MainWindow : Window
         }
 
         Heading("KOSTEN");
-        var c = Costs();
-        PdfWriteWrapped(Loc.T("Folie ") + D2(c.foils) + " · " + Loc.T("Schneiden ") + D2(c.cutSec) + " · " + Loc.T("Farbe ") + D2(c.paint)
-                        + "\n" + Loc.T("Summe ≈ ") + D2(c.foils + c.cutSec + c.paint) + Loc.T(" je Motiv"), a: ref a);
+        PdfWriteWrapped(CostText(), a: ref a);
 
         Heading("PRÜFUNG");
         if (findings.Count == 0) PdfWriteWrapped(Loc.T("Keine Auffälligkeiten."), a: ref a);
