@@ -285,7 +285,8 @@ public partial class MainWindow : Window
         {
             FormatOv.Visibility = Visibility.Collapsed;
             FormatWarn.Visibility = Visibility.Collapsed;
-            Preview.Margin = MaskOv.Margin = FormatOv.Margin = new Thickness(10);
+            Preview.Margin = MaskOv.Margin = FormatOv.Margin = WorkOv.Margin = CutOv.Margin = FamilyOv.Margin =
+                new Thickness(10);
             return;
         }
         int iw = src.PixelWidth, ih = src.PixelHeight;
@@ -326,8 +327,9 @@ public partial class MainWindow : Window
                 pad = Math.Clamp(need + 10, 10, Math.Min(hostW, hostH) / 3);
             }
         }
-        // All three layers share one margin so the overlays stay aligned with the image.
-        Preview.Margin = MaskOv.Margin = FormatOv.Margin = new Thickness(pad);
+        // The picture and all its overlays share one margin so they stay aligned with the image.
+        Preview.Margin = MaskOv.Margin = FormatOv.Margin = WorkOv.Margin = CutOv.Margin = FamilyOv.Margin =
+            new Thickness(pad);
         FormatOv.ImgW = iw; FormatOv.ImgH = ih;
         FormatOv.MotifW = motifWmm; FormatOv.MotifH = motifHmm;
         FormatOv.FrameMM = margin;

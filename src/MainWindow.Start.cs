@@ -14,9 +14,14 @@ public partial class MainWindow
         // shares it with the other overlays.
         Preview.RenderTransform = FormatOv.RenderTransform = MaskOv.RenderTransform =
             new TransformGroup { Children = { _scale, _move } };
+        // The Images size to the fitted picture and sit centred in the padded box; they scale about
+        // that box's corner, as the other overlays and RulerOverlay's org do.
+        Preview.LayoutUpdated += (_, _) => { ScaleAboutBox(Preview); ScaleAboutBox(FamilyOv); };
         RulerOv.View = () => (_scale.ScaleX, _move.X, _move.Y);
         _move.Changed += (_, _) => RulerOv.InvalidateVisual();
         SubstrateBox.SelectionChanged += (_, _) => UpdateSubstrateBackdrop();
+        RemoveBgCheck.Checked += (_, _) => UpdateMaskUi();
+        RemoveBgCheck.Unchecked += (_, _) => UpdateMaskUi();
         WeaveBox.SelectionChanged += (_, _) => { SubstrateTexture.CanvasWeave = WeaveBox.SelectedIndex; UpdateSubstrateBackdrop(); };
         InitWorkflow();
     }
@@ -55,6 +60,8 @@ public partial class MainWindow
         ResetSpray();
         ResetResult();
         UpdateLabels();
+        UpdateSprayLabels();
+        UpdateFamLabel();
         UpdateToggleTexts();
         UpdateMaskUi();
         UpdateAdhesiveState();
@@ -63,6 +70,16 @@ public partial class MainWindow
         if (DemoMode.On) ApplyDemo();
         LangBox.SelectedIndex = Loc.English ? 1 : 0;
         Loc.Track(this);
+    }
+
+    /// <summary>Puts the image's transform origin on the padded box's corner (its margin).</summary>
+    private static void ScaleAboutBox(FrameworkElement image)
+    {
+        if (image.ActualWidth <= 0 || image.ActualHeight <= 0) return;
+        var at = VisualTreeHelper.GetOffset(image);
+        var origin = new Point(-(at.X - image.Margin.Left) / image.ActualWidth,
+                               -(at.Y - image.Margin.Top) / image.ActualHeight);
+        if (image.RenderTransformOrigin != origin) image.RenderTransformOrigin = origin;
     }
 
     private void Window_Closed(object? sender, EventArgs e)
