@@ -376,28 +376,38 @@ namespace AssWin
             Section.SetKey(EditExpander, "bearbeitung");
 
             var settings = Fill(new StackPanel(),
-                projectBar, Caption("Malgrund"), SubstrateBox, WeavePanel, TolLabel, TolSlider, Caption("Format"),
-                FormatBox, FormatDetail, FormatCustomPanel, RemoveBgCheck, IllustrationCheck, Caption("Materialprofil"),
-                PresetBox, ClickButton(Materials_Click, "Materialprofile bearbeiten …"), Caption("Farbpalette (Farbnamen)"),
-                PaletteBox, ClickButton(Palettes_Click, "Paletten verwalten …"), Caption("Vektorisierung"), TracerBox,
-                KLabel, KSlider, SuggestButton, SuggestGrid, SmoothLabel, SmoothSlider, BleedLabel, BleedSlider,
-                CleanLabel, CleanSlider, Caption("Motivbreite (mm)"), MotifWidth, Caption("Rahmen (mm)"), FrameMargin,
-                BridgeLabel, BridgeSlider, Caption("Steg-Stil"), StyleBox, StableCheck, SpanLabel, SpanSlider,
-                Caption("Max. Steglänge (mm, 0 = unbegrenzt)"), MaxBridgeBox, Caption("Größe (mm)"), PassSize,
-                Caption("Lochdurchmesser (mm)"), HoleDia, Caption("Überschnitt (mm)"), Overcut, SplitCheck,
-                Caption("Passmarken-Art"), PassTypeBox, Caption("Folien je Teil"), SubFoilBox, PassCheck,
-                AdhesiveCheck, WeedCheck, Caption("Raster der Weeding-Linien (mm, 10 bis 200)"), WeedGrid,
-                Caption("Abstand an Konturen (mm, 0,5 bis 10)"), WeedGap, BleachCheck, EngraveCheck,
-                ClickButton(LayerSort_Click, "Reihenfolge: hell → dunkel"), Caption("Voreinstellungen"), UserPresetBox,
-                PresetSaveBtn, PresetLoadBtn, PresetDeleteBtn, WorkshopPanel, Caption("Mindest-Stegbreite (mm)"),
-                MinWebBox, WeakShowCheck, ClickButton(WorkshopAccept, "Verschmelzen"),
-                ClickButton(WorkshopAccept, "Verbreitern", "widen"), WeakNote, Caption("Folie (€ je m²)"), FoilPriceBox,
-                Caption("Stundensatz Schneiden (€ je Stunde)"), HourlyBox, Caption("Farbe (€ je ml)"), PaintPriceBox,
-                CostInfo, Caption("Plotterbett Breite (mm)"), TileBedW, Caption("Plotterbett Höhe (mm)"), TileBedH,
-                Caption("Überlappung der Kacheln (mm)"), TileOvBox, TileShowCheck, TileInfo,
-                ClickButton(TilesExport_Click, "Kacheln exportieren …"), ClickButton(Report_Click, "Projekt-Bericht (PDF) …"),
-                ClickButton(PngSeries_Click, "PNG-Serie …"), ClickButton(Batch_Click, "Stapel-Export …"), SprayExpander,
-                EditExpander);
+                NewSection("vorlage", "Vorlage & Ansicht", projectBar),
+                NewSection("material", "Material & Profile",
+                    Caption("Malgrund"), SubstrateBox, WeavePanel, TolLabel, TolSlider, Caption("Format"), FormatBox,
+                    FormatDetail, FormatCustomPanel, RemoveBgCheck, IllustrationCheck, Caption("Materialprofil"),
+                    PresetBox, ClickButton(Materials_Click, "Materialprofile bearbeiten …"),
+                    Caption("Farbpalette (Farbnamen)"), PaletteBox, ClickButton(Palettes_Click, "Paletten verwalten …"),
+                    Caption("Vektorisierung"), TracerBox),
+                NewSection("farben", "Farbseparation & Details",
+                    KLabel, KSlider, SuggestButton, SuggestGrid, SmoothLabel, SmoothSlider, BleedLabel, BleedSlider,
+                    CleanLabel, CleanSlider),
+                NewSection("geometrie", "Geometrie & Passmarken",
+                    Caption("Motivbreite (mm)"), MotifWidth, Caption("Rahmen (mm)"), FrameMargin, BridgeLabel,
+                    BridgeSlider, Caption("Steg-Stil"), StyleBox, StableCheck, SpanLabel, SpanSlider,
+                    Caption("Max. Steglänge (mm, 0 = unbegrenzt)"), MaxBridgeBox, Caption("Größe (mm)"), PassSize,
+                    Caption("Lochdurchmesser (mm)"), HoleDia, Caption("Überschnitt (mm)"), Overcut),
+                NewSection("fertigung", "Fertigungs-Modus",
+                    SplitCheck, Caption("Passmarken-Art"), PassTypeBox, Caption("Folien je Teil"), SubFoilBox, PassCheck,
+                    AdhesiveCheck, WeedCheck, Caption("Raster der Weeding-Linien (mm, 10 bis 200)"), WeedGrid,
+                    Caption("Abstand an Konturen (mm, 0,5 bis 10)"), WeedGap, BleachCheck, EngraveCheck),
+                NewSection("extras", "Extras",
+                    ClickButton(LayerSort_Click, "Reihenfolge: hell → dunkel"), Caption("Voreinstellungen"),
+                    UserPresetBox, PresetSaveBtn, PresetLoadBtn, PresetDeleteBtn),
+                NewSection("werkstatt", "Werkstatt & Auswertung",
+                    WorkshopPanel, Caption("Mindest-Stegbreite (mm)"), MinWebBox, WeakShowCheck,
+                    ClickButton(WorkshopAccept, "Verschmelzen"), ClickButton(WorkshopAccept, "Verbreitern", "widen"),
+                    WeakNote, Caption("Folie (€ je m²)"), FoilPriceBox, Caption("Stundensatz Schneiden (€ je Stunde)"),
+                    HourlyBox, Caption("Farbe (€ je ml)"), PaintPriceBox, CostInfo, Caption("Plotterbett Breite (mm)"),
+                    TileBedW, Caption("Plotterbett Höhe (mm)"), TileBedH, Caption("Überlappung der Kacheln (mm)"),
+                    TileOvBox, TileShowCheck, TileInfo, ClickButton(TilesExport_Click, "Kacheln exportieren …"),
+                    ClickButton(Report_Click, "Projekt-Bericht (PDF) …"), ClickButton(PngSeries_Click, "PNG-Serie …"),
+                    ClickButton(Batch_Click, "Stapel-Export …")),
+                SprayExpander, EditExpander);
             SettingsPanel.Children.Add(new ScrollViewer { Content = settings });
 
             // header
@@ -475,6 +485,7 @@ namespace AssWin
             RulerOv = new RulerOverlay();
             ViewHost = new Border
             {
+                ClipToBounds = true,
                 Child = Fill(new Grid(), Preview, FormatOv, MaskOv, WorkOv, CutOv, FamilyOv, RulerOv)
             };
             ViewHost.MouseWheel += View_Wheel;
@@ -504,9 +515,10 @@ namespace AssWin
             RecipeBox = new TextBox();
             RecipeBox.LostFocus += Recipe_Commit;
             MasterUseCheck = Hidden(NewToggleCheck(MasterUse_Changed, "In Master-Folie verwenden"));
+            // Name and colour of a layer are edited with the layer list ("ebene" says so); the
+            // section holds the rest.
             LayerEditPanel = Fill(new StackPanel(),
-                Caption("Ebene bearbeiten"), Caption("Name der Ebene"), LayerNameBox, LayerColorSwatch,
-                Caption("Farbe (Hex)"), LayerColorBox, Caption("Rezept (Jobsheet)"), RecipeBox, MasterUseCheck,
+                Caption("Rezept (Jobsheet)"), RecipeBox, MasterUseCheck,
                 ClickButton(LayerUp_Click, "▲ Nach oben"), ClickButton(LayerDown_Click, "▼ Nach unten"));
             LayerList = new ListBox { ItemTemplate = LayerRowTemplate() };
             LayerList.SelectionChanged += LayerList_SelectionChanged;
@@ -514,7 +526,8 @@ namespace AssWin
                 FormatWarn, CardLayers, CardInfo, Caption("Anzahl Folien:"), InfoFoils, Caption("Motivgröße:"), InfoMotif,
                 Caption("Gesamtgröße (inkl. Rahmen):"), InfoTotal, Caption("Schnittweg gesamt:"), InfoCutPath,
                 Caption("Geschätzte Schneidezeit:"), InfoCutTime, Caption("Material-Profil:"), InfoMaterial,
-                LayerEditPanel, LayerList);
+                NewSection("ebene", "Ebene bearbeiten", LayerEditPanel), Caption("Name der Ebene"), LayerNameBox,
+                LayerColorSwatch, Caption("Farbe (Hex)"), LayerColorBox, LayerList);
 
             var work = new DockPanel();
             DockPanel.SetDock(header, Dock.Top);
@@ -594,6 +607,17 @@ namespace AssWin
             }
             box.SelectedIndex = selected;
             return box;
+        }
+
+        /// <summary>
+        /// One settings section, open at start: the Expander style in App.xaml gives it its "i"
+        /// button and the descriptions stored under key in SectionTexts.
+        /// </summary>
+        private static Expander NewSection(string key, string header, params UIElement[] children)
+        {
+            var section = new Expander { Header = header, IsExpanded = true, Content = Fill(new StackPanel(), children) };
+            Section.SetKey(section, key);
+            return section;
         }
 
         private static TextBlock Caption(string text) => new TextBlock { Text = text };
