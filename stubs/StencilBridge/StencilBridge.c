@@ -26,6 +26,7 @@
 
 #ifdef _WIN32
 #include <direct.h>
+#include <windows.h>
 #define API __declspec(dllexport)
 /* MultiByteToWideChar is declared by stb_image with STBI_WINDOWS_UTF8. */
 static int mkdir_u(const char *p)
@@ -34,6 +35,7 @@ static int mkdir_u(const char *p)
     return MultiByteToWideChar(65001, 0, p, -1, w, 1024) ? _wmkdir(w) : -1;
 }
 #else
+#include <pthread.h>
 #include <sys/stat.h>
 #define API __attribute__((visibility("default")))
 static int mkdir_u(const char *p) { return mkdir(p, 0777); }
@@ -42,6 +44,19 @@ static int mkdir_u(const char *p) { return mkdir(p, 0777); }
 #define fopen_u stbi__fopen
 
 typedef long long H;
+
+/* One lock for the library: each function that touches a session holds it until it returns, so calls
+ * from the program's worker tasks and from its window never run at the same time. */
+#ifdef _WIN32
+static SRWLOCK g_lock = SRWLOCK_INIT;
+static int lock_on(void) { AcquireSRWLockExclusive(&g_lock); return 1; }
+static void lock_off(int *on) { (void)on; ReleaseSRWLockExclusive(&g_lock); }
+#else
+static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
+static int lock_on(void) { pthread_mutex_lock(&g_lock); return 1; }
+static void lock_off(int *on) { (void)on; pthread_mutex_unlock(&g_lock); }
+#endif
+#define LOCK int locked_ __attribute__((cleanup(lock_off))) = lock_on()
 
 /* ---- small helpers ------------------------------------------------------------------- */
 
@@ -397,6 +412,7 @@ API H ass_session_create(void)
 }
 API void ass_session_destroy(H h)
 {
+    LOCK;
     S *s = P(h);
     set_image(s, NULL, 0, 0);
     for (int i = 0; i < s->nset; i++) free(s->set[i].s);
@@ -404,6 +420,7 @@ API void ass_session_destroy(H h)
 }
 API int ass_set_image_file(H h, const char *path)
 {
+    LOCK;
     int w, ht, n;
     unsigned char *d = stbi_load(path, &w, &ht, &n, 4);
     if (!d) { err("Bild nicht lesbar (%s): %s", stbi_failure_reason(), path); return -1; }
@@ -412,6 +429,7 @@ API int ass_set_image_file(H h, const char *path)
 }
 API int ass_image_size(H h, int *w, int *ht)
 {
+    LOCK;
     S *s = P(h);
     *w = s->w; *ht = s->h;
     if (!s->img) { err("Kein Bild geladen"); return -1; }
@@ -419,6 +437,7 @@ API int ass_image_size(H h, int *w, int *ht)
 }
 API int ass_image_bgra(H h, unsigned char *buf, int len)
 {
+    LOCK;
     S *s = P(h);
     if (!s->img || len < s->w * s->h * 4) { err("Kein Bild oder Puffer zu klein"); return -1; }
     for (int p = 0; p < s->w * s->h * 4; p += 4) {
@@ -426,24 +445,25 @@ API int ass_image_bgra(H h, unsigned char *buf, int len)
     }
     return 0;
 }
-API int ass_set_double(H h, const char *key, double v) { setd(P(h), key, v); return 0; }
-API int ass_set_string(H h, const char *key, const char *v) { sets(P(h), key, v); return 0; }
+API int ass_set_double(H h, const char *key, double v) { LOCK; setd(P(h), key, v); return 0; }
+API int ass_set_string(H h, const char *key, const char *v) { LOCK; sets(P(h), key, v); return 0; }
 
 /* ---- computation ----------------------------------------------------------------------- */
 
 API int ass_compute(H h)
 {
+    LOCK;
     S *s = P(h);
     if (!s->img) { err("Kein Bild geladen"); return -1; }
     int w = s->w, ht = s->h, N = w * ht, k = clampi((int)lround(getd(s, "kLayers", 6)), 1, 16);
     int *lab = malloc(N * sizeof(int)), rb = getd(s, "removeBackground", 0) != 0;
     const unsigned char *im = s->img;
     for (int p = 0; p < N; p++) lab[p] = rb && im[p * 4 + 3] < 128 ? -1 : 0;
-    for (int i = 0; rb && i < s->nst; i++) {          /* strokes in order: add = background, else keep */
+    for (int i = 0; rb && i < s->nst; i++) {          /* strokes in order: add = in the layers, else out */
         double *t = s->st + i * 4;
         for (int y = clampi((int)(t[1] - t[2]), 0, ht); y < clampi((int)(t[1] + t[2]) + 1, 0, ht); y++)
             for (int x = clampi((int)(t[0] - t[2]), 0, w); x < clampi((int)(t[0] + t[2]) + 1, 0, w); x++)
-                if (sq(x + .5 - t[0]) + sq(y + .5 - t[1]) <= t[2] * t[2]) lab[y * w + x] = t[3] != 0 ? -1 : 0;
+                if (sq(x + .5 - t[0]) + sq(y + .5 - t[1]) <= t[2] * t[2]) lab[y * w + x] = t[3] != 0 ? 0 : -1;
     }
     /* start: the lightest pixel, then each time the pixel farthest from the centres chosen so far */
     double c[16][3], sum[16][4];
@@ -510,24 +530,27 @@ API int ass_compute(H h)
 }
 API int ass_work_size(H h, int *w, int *ht)
 {
+    LOCK;
     S *s = P(h);
     *w = s->ww; *ht = s->wh;
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
     return 0;
 }
-API int ass_layer_count(H h) { return P(h)->nl; }
-API H ass_layer_color(H h, int i) { S *s = P(h); return okl(s, i) ? (H)s->L[i].rgb : -1; }
+API int ass_layer_count(H h) { LOCK; return P(h)->nl; }
+API H ass_layer_color(H h, int i) { LOCK; S *s = P(h); return okl(s, i) ? (H)s->L[i].rgb : -1; }
 API int ass_layer_mask(H h, int i, int part, unsigned char *buf, int len)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     if (len < s->ww * s->wh) { err("Puffer zu klein"); return -1; }
     mk(s, i, part, buf);
     return 0;
 }
-API int ass_layer_part_count(H h, int i, int part) { S *s = P(h); (void)part; return okl(s, i) ? nparts(s) : -1; }
+API int ass_layer_part_count(H h, int i, int part) { LOCK; S *s = P(h); (void)part; return okl(s, i) ? nparts(s) : -1; }
 API int ass_layer_part_mask(H h, int i, int part, int k, unsigned char *buf, int len)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     if (k < 0 || k >= nparts(s) || len < s->ww * s->wh) { err("Ungültiges Teil oder Puffer zu klein"); return -1; }
@@ -537,6 +560,7 @@ API int ass_layer_part_mask(H h, int i, int part, int k, unsigned char *buf, int
 }
 API int ass_layer_suggest(H h, int *out)
 {
+    LOCK;
     S *s = P(h);
     if (!s->img) { err("Kein Bild geladen"); return -1; }
     long long *bins = calloc(4096, sizeof(long long)), n = 0;
@@ -554,14 +578,16 @@ API int ass_layer_suggest(H h, int *out)
 }
 API int ass_foil_count(H h)
 {
+    LOCK;
     S *s = P(h);
     if (!s->lab) return 0;
     return getd(s, "isAdhesive", 0) != 0 ? 1 : s->nl * nparts(s) * (split(s) ? 2 : 1);
 }
-API int ass_has_split(H h) { return split(P(h)); }
-API int ass_layer_has_b(H h, int i) { S *s = P(h); return i >= 0 && i < s->nl && split(s); }
+API int ass_has_split(H h) { LOCK; return split(P(h)); }
+API int ass_layer_has_b(H h, int i) { LOCK; S *s = P(h); return i >= 0 && i < s->nl && split(s); }
 API int ass_cut_stats(H h, double *meters, int *seconds)
 {
+    LOCK;
     S *s = P(h);
     *meters = 0; *seconds = 0;
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
@@ -577,6 +603,7 @@ API int ass_cut_stats(H h, double *meters, int *seconds)
 }
 API int ass_layer_paths(H h, int i, int part, double *buf, int max)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     int w = s->ww, n = 0, parts = nparts(s);
@@ -598,9 +625,10 @@ API int ass_layer_paths(H h, int i, int part, double *buf, int max)
 
 /* ---- layers ------------------------------------------------------------------------------ */
 
-API int ass_layer_name(H h, int i, char *buf, int len) { S *s = P(h); return okl(s, i) ? put(s->L[i].name, buf, len) : -1; }
+API int ass_layer_name(H h, int i, char *buf, int len) { LOCK; S *s = P(h); return okl(s, i) ? put(s->L[i].name, buf, len) : -1; }
 API int ass_layer_set_name(H h, int i, const char *name)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     free(s->L[i].name);
@@ -609,23 +637,26 @@ API int ass_layer_set_name(H h, int i, const char *name)
 }
 API int ass_layer_set_color(H h, int i, int r, int g, int b)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     s->L[i].rgb = (unsigned)(r & 255) << 16 | (unsigned)(g & 255) << 8 | (unsigned)(b & 255);
     return 0;
 }
-API int ass_layer_recipe(H h, int i, char *buf, int len) { S *s = P(h); return okl(s, i) ? put(s->L[i].recipe, buf, len) : -1; }
+API int ass_layer_recipe(H h, int i, char *buf, int len) { LOCK; S *s = P(h); return okl(s, i) ? put(s->L[i].recipe, buf, len) : -1; }
 API int ass_layer_set_recipe(H h, int i, const char *t)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     free(s->L[i].recipe);
     s->L[i].recipe = dupstr(t);
     return 0;
 }
-API int ass_layer_in_master(H h, int i) { S *s = P(h); return okl(s, i) ? s->L[i].master : -1; }
+API int ass_layer_in_master(H h, int i) { LOCK; S *s = P(h); return okl(s, i) ? s->L[i].master : -1; }
 API int ass_layer_set_in_master(H h, int i, int on)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     s->L[i].master = on != 0;
@@ -633,6 +664,7 @@ API int ass_layer_set_in_master(H h, int i, int on)
 }
 API int ass_layer_move(H h, int from, int to)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, from) || !okl(s, to)) return -1;
     Lay t = s->L[from];
@@ -641,9 +673,10 @@ API int ass_layer_move(H h, int from, int to)
     s->L[to] = t;
     return 0;
 }
-API int ass_layer_sort_light_to_dark(H h) { sortl(P(h)); return 0; }
+API int ass_layer_sort_light_to_dark(H h) { LOCK; sortl(P(h)); return 0; }
 API int ass_bridge_add(H h, int i, double x0, double y0, double x1, double y1, int snap, double *out)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     if (snap) { x0 = floor(x0) + .5; y0 = floor(y0) + .5; x1 = floor(x1) + .5; y1 = floor(y1) + .5; }  /* pixel centres */
@@ -656,28 +689,29 @@ API int ass_bridge_add(H h, int i, double x0, double y0, double x1, double y1, i
 }
 API int ass_bridge_remove_last(H h, int i)
 {
+    LOCK;
     S *s = P(h);
     if (!okl(s, i)) return -1;
     if (s->L[i].nbr == 0) { err("Keine manuellen Stege"); return 1; }
     s->L[i].nbr--;
     return 0;
 }
-API int ass_bridge_count(H h, int i) { S *s = P(h); return okl(s, i) ? s->L[i].nbr : -1; }
+API int ass_bridge_count(H h, int i) { LOCK; S *s = P(h); return okl(s, i) ? s->L[i].nbr : -1; }
 
 /* ---- mask strokes -------------------------------------------------------------------------- */
 
-API int ass_mask_stroke(H h, double x, double y, double r, int add)
+static void stroke(S *s, double x, double y, double r, int add)
 {
-    S *s = P(h);
     s->st = realloc(s->st, (s->nst + 1) * 4 * sizeof(double));
     double *t = s->st + s->nst++ * 4;
     t[0] = x; t[1] = y; t[2] = r; t[3] = add != 0;
-    return 0;
 }
-API int ass_mask_clear(H h) { S *s = P(h); free(s->st); s->st = NULL; s->nst = 0; return 0; }
-API int ass_mask_count(H h) { return P(h)->nst; }
+API int ass_mask_stroke(H h, double x, double y, double r, int add) { LOCK; stroke(P(h), x, y, r, add); return 0; }
+API int ass_mask_clear(H h) { LOCK; S *s = P(h); free(s->st); s->st = NULL; s->nst = 0; return 0; }
+API int ass_mask_count(H h) { LOCK; return P(h)->nst; }
 API int ass_mask_get(H h, double *out, int max)
 {
+    LOCK;
     S *s = P(h);
     memcpy(out, s->st, (size_t)(s->nst < max ? s->nst : max) * 4 * sizeof(double));
     return s->nst;
@@ -693,6 +727,7 @@ static int inimg(S *s, int x, int y)
 }
 API int ass_edit_flatten(H h, int x, int y, double tol, double drift, int useColor, int r, int g, int b)
 {
+    LOCK;
     S *s = P(h);
     if (!inimg(s, x, y)) return -1;
     int w = s->w, N = w * s->h, n = 1, head = 0;
@@ -722,6 +757,7 @@ API int ass_edit_flatten(H h, int x, int y, double tol, double drift, int useCol
 }
 API int ass_edit_replace(H h, int x, int y, int r, int g, int b, double tol)
 {
+    LOCK;
     S *s = P(h);
     if (!inimg(s, x, y)) return -1;
     unsigned char *c = s->img + (y * s->w + x) * 4, c0[3] = {c[0], c[1], c[2]};
@@ -735,6 +771,7 @@ API int ass_edit_replace(H h, int x, int y, int r, int g, int b, double tol)
 }
 API int ass_edit_begin(H h)
 {
+    LOCK;
     S *s = P(h);
     if (!s->img) { err("Kein Bild geladen"); return -1; }
     free(s->base);
@@ -744,6 +781,7 @@ API int ass_edit_begin(H h)
 }
 API int ass_edit_brush(H h, const double *pts, int count, double radius, int r, int g, int b, double smartTol)
 {
+    LOCK;
     S *s = P(h);
     if (!s->base || count < 1) { err("Kein Pinselstrich begonnen"); return -1; }
     int w = s->w, ht = s->h;
@@ -768,14 +806,16 @@ API int ass_edit_brush(H h, const double *pts, int count, double radius, int r, 
 }
 API int ass_edit_end(H h)
 {
+    LOCK;
     S *s = P(h);
-    if (s->base && memcmp(s->base, s->img, (size_t)s->w * s->h * 4)) push_hist(s);
+    if (s->base) push_hist(s);                         /* one undo step per stroke, changed or not */
     free(s->base);
     s->base = NULL;
     return 0;
 }
 API int ass_edit_undo(H h)
 {
+    LOCK;
     S *s = P(h);
     if (!s->img || s->cur == 0) { err("Nichts rückgängig zu machen"); return 1; }
     memcpy(s->img, s->hist[--s->cur], (size_t)s->w * s->h * 4);
@@ -783,6 +823,7 @@ API int ass_edit_undo(H h)
 }
 API int ass_edit_redo(H h)
 {
+    LOCK;
     S *s = P(h);
     if (!s->img || s->cur + 1 >= s->nh) { err("Nichts zu wiederholen"); return 1; }
     memcpy(s->img, s->hist[++s->cur], (size_t)s->w * s->h * 4);
@@ -820,6 +861,7 @@ static int family(S *s, int x, int y, int byHue, double tol, int connected, unsi
 }
 API int ass_family_select(H h, int x, int y, int byHue, double tol, int connected, unsigned char *buf, int len)
 {
+    LOCK;
     S *s = P(h);
     if (!inimg(s, x, y)) return -1;
     if (len < s->w * s->h) { err("Puffer zu klein"); return -1; }
@@ -827,6 +869,7 @@ API int ass_family_select(H h, int x, int y, int byHue, double tol, int connecte
 }
 API int ass_family_apply(H h, int x, int y, int byHue, double tol, int connected, int useColor, int r, int g, int b)
 {
+    LOCK;
     S *s = P(h);
     if (!inimg(s, x, y)) return -1;
     unsigned char *m = malloc((size_t)s->w * s->h), *c = s->img + (y * s->w + x) * 4;
@@ -843,6 +886,7 @@ API int ass_family_apply(H h, int x, int y, int byHue, double tol, int connected
 API int ass_default_palettes_json(char *buf, int len) { return put(DEFPAL, buf, len); }
 API int ass_set_palettes_json(H h, const char *json)
 {
+    LOCK;
     S *s = P(h);
     J j;
     int ok = jp(json, &j) && j.t == 5;
@@ -899,6 +943,7 @@ static void blur1(float *a, int n, int stride, int R, double *pre)
 }
 API int ass_spray_render(H h)
 {
+    LOCK;
     S *s = P(h);
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
     int w = s->ww, ht = s->wh, N = w * ht, ns = s->nl + 1;
@@ -941,6 +986,7 @@ API int ass_spray_render(H h)
 }
 API int ass_spray_stage_bgra(H h, int stage, unsigned char *buf, int len)
 {
+    LOCK;
     S *s = P(h);
     size_t n = (size_t)s->ww * s->wh * 4;
     if (!s->stage || stage < 0 || stage >= s->nstage || !buf || (size_t)len < n) { err("Keine solche Stufe oder Puffer zu klein"); return -1; }
@@ -949,17 +995,13 @@ API int ass_spray_stage_bgra(H h, int stage, unsigned char *buf, int len)
 }
 API int ass_calibrate_spray(H h, const float *luma, int n, double *out)
 {
+    LOCK;
     S *s = P(h);
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
     int w = s->ww, ht = s->wh;
     if (n != w * ht) { err("Das Foto hat nicht die Größe des Arbeitsbildes"); return -1; }
     double soft = 0, grain = 0, wsum = 0, specks = 0, sprayed = 0;
     for (int p = 0; p < n; p++) sprayed += s->lab[p] >= 0;
-    for (int y = 1; y < ht - 1; y++)                   /* specks: dark single dots outside the sprayed areas */
-        for (int x = 1; x < w - 1; x++) {
-            int p = y * w + x;
-            if (s->lab[p] < 0 && luma[p] < (luma[p - 1] + luma[p + 1] + luma[p - w] + luma[p + w]) / 4 - 30) specks++;
-        }
     for (int i = 0; i < s->nl; i++) {   /* per layer: contrast, edge gradient, variation inside */
         int id = s->L[i].id;
         double in = 0, in2 = 0, nin = 0, ot = 0, not_ = 0, g = 0, ng = 0;
@@ -979,6 +1021,29 @@ API int ass_calibrate_spray(H h, const float *luma, int n, double *out)
     }
     out[0] = fmin(12, fmax(1, wsum > 0 ? soft / wsum : 1));
     out[1] = fmin(1, fmax(0, wsum > 0 ? grain / wsum : 0));
+    /* specks: dark dots inside an area (a layer's pixels, or those of no layer) against that area's mean,
+     * farther from its edges than the softness found above */
+    int M = (int)ceil(out[0]) + 1, *d = malloc((size_t)n * sizeof(int));
+    double am[17][3] = {{0}};                          /* per area (id + 1): pixels, sum, sum of squares */
+    for (int p = 0; p < n; p++) {
+        int x = p % w, y = p / w, l = s->lab[p];
+        d[p] = (x > 0 && s->lab[p - 1] != l) || (x < w - 1 && s->lab[p + 1] != l) || (y > 0 && s->lab[p - w] != l)
+            || (y < ht - 1 && s->lab[p + w] != l) ? 0 : n;
+    }
+    for (int pass = 0, sg = -1; pass < 2; pass++, sg = 1)   /* chessboard distance to the area's edge, two sweeps */
+        for (int i = 0; i < n; i++) {
+            int p = sg < 0 ? i : n - 1 - i, x = p % w, y = p / w;
+            for (int k = 0; k < 4; k++) {
+                int qx = x + (k == 2 ? 0 : k == 3 ? -sg : sg), qy = y + (k ? sg : 0);
+                if (qx >= 0 && qy >= 0 && qx < w && qy < ht && d[qy * w + qx] + 1 < d[p]) d[p] = d[qy * w + qx] + 1;
+            }
+        }
+    for (int p = 0; p < n; p++)
+        if (d[p] > M) { double *a = am[s->lab[p] + 1]; a[0]++; a[1] += luma[p]; a[2] += luma[p] * luma[p]; }
+    for (int i = 0; i < 17; i++)                       /* threshold: the mean less 3 standard deviations, at least 20 */
+        if (am[i][0] > 0) { double mean = am[i][1] / am[i][0]; am[i][2] = mean - fmax(20, 3 * sqrt(fmax(0, am[i][2] / am[i][0] - mean * mean))); }
+    for (int p = 0; p < n; p++) specks += d[p] > M && luma[p] < am[s->lab[p] + 1][2];
+    free(d);
     out[2] = fmin(1, sprayed > 0 ? specks / sprayed / 0.0025 : 0);
     return 0;
 }
@@ -1021,6 +1086,7 @@ static double risk(S *s, const int *order, const double *over)
 }
 API int ass_workshop(H h, double minWeb, double fan, double nozzle, char *buf, int len)
 {
+    LOCK;
     S *s = P(h);
     (void)nozzle;
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
@@ -1073,6 +1139,7 @@ API int ass_workshop(H h, double minWeb, double fan, double nozzle, char *buf, i
 }
 API int ass_fix_weak(H h, int widen, double minWeb)
 {
+    LOCK;
     S *s = P(h);
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
     int N = s->ww * s->wh, n = 0;
@@ -1145,12 +1212,14 @@ static int export_all(S *s, const char *prefix, double x0, double y0, double ww,
 }
 API int ass_export(H h, const char *basePath)
 {
+    LOCK;
     S *s = P(h);
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
     return export_all(s, basePath, 0, 0, s->ww / ppm(s), s->wh / ppm(s), 0);
 }
 API int ass_tile_export(H h, const char *folder, double bedW, double bedH, double overlap)
 {
+    LOCK;
     S *s = P(h);
     if (!s->lab) { err("Noch kein Ergebnis – bitte berechnen"); return -1; }
     mkdir_u(folder);
@@ -1178,6 +1247,7 @@ static void jval(B *b, Set *e)
 }
 API int ass_save_project(H h, const char *path)
 {
+    LOCK;
     S *s = P(h);
     B b = {0};
     bp(&b, "{");
@@ -1210,6 +1280,7 @@ static void load_setting(S *s, J *v)
 }
 API int ass_load_project(H h, const char *path)
 {
+    LOCK;
     S *s = P(h);
     FILE *f = fopen_u(path, "rb");
     if (!f) { err("Projekt nicht lesbar: %s", path); return -1; }
@@ -1234,7 +1305,7 @@ API int ass_load_project(H h, const char *path)
     J *st = jget(&j, "strokes");
     for (int i = 0; st && st->t == 5 && i < st->nc; i++)
         if (st->c[i].t == 5 && st->c[i].nc == 4)
-            ass_mask_stroke(h, st->c[i].c[0].n, st->c[i].c[1].n, st->c[i].c[2].n, st->c[i].c[3].n != 0);
+            stroke(s, st->c[i].c[0].n, st->c[i].c[1].n, st->c[i].c[2].n, st->c[i].c[3].n != 0);
     for (int i = 0; i < j.nc; i++) if (inlist(TOP, j.c[i].k)) load_setting(s, &j.c[i]);
     J *se = jget(&j, "settings");
     for (int i = 0; se && i < se->nc; i++) load_setting(s, &se->c[i]);
