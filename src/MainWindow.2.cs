@@ -239,7 +239,7 @@ namespace AssWin
             FormatH = new TextBox { Text = "400" };
             FormatH.TextChanged += Format_TextChanged;
             FormatCustomPanel = Hidden(Fill(new StackPanel(), Caption("Breite × Höhe (mm):"), FormatW, FormatH));
-            RemoveBgCheck = new CheckBox { Content = "Hintergrund entfernen" };
+            RemoveBgCheck = NewToggleCheck((_, _) => UpdateMaskUi(), "Hintergrund entfernen");
             IllustrationCheck = Hidden(new CheckBox { Content = "Illustrations-Modus", IsChecked = true });
             PresetBox = new ComboBox();
             PresetBox.SelectionChanged += Preset_Changed;

@@ -20,8 +20,6 @@ public partial class MainWindow
         RulerOv.View = () => (_scale.ScaleX, _move.X, _move.Y);
         _move.Changed += (_, _) => RulerOv.InvalidateVisual();
         SubstrateBox.SelectionChanged += (_, _) => UpdateSubstrateBackdrop();
-        RemoveBgCheck.Checked += (_, _) => UpdateMaskUi();
-        RemoveBgCheck.Unchecked += (_, _) => UpdateMaskUi();
         WeaveBox.SelectionChanged += (_, _) => { SubstrateTexture.CanvasWeave = WeaveBox.SelectedIndex; UpdateSubstrateBackdrop(); };
         InitWorkflow();
     }
