@@ -162,10 +162,15 @@ namespace AssWin
             Ass.ass_layer_sort_light_to_dark(_h);
             RefreshLayers(0);
             var after = Enumerable.Range(0, n).Select(LayerRgb).ToList();
+            // The old place of each layer now in the list; equal colours keep their order.
+            var from = new List<int>();
+            foreach (var c in after) from.Add(Enumerable.Range(0, n).First(j => before[j] == c && !from.Contains(j)));
 
+            // Undo moves every layer back to its old place, with its name, bridges and master flag.
             PushUndo(new UndoEntry(
-                () => { if (_hasResult) { for (int i = 0; i < after.Count; i++) if (after[i] != before[i])
-                          Ass.ass_layer_set_color(_h, i, before[i].R, before[i].G, before[i].B);
+                () => { if (_hasResult) { var at = from.ToList();
+                          for (int t = 0; t < at.Count; t++)
+                              for (int p = at.IndexOf(t); p > t; p--) { Ass.ass_layer_move(_h, p, p - 1); (at[p], at[p - 1]) = (at[p - 1], at[p]); }
                         RefreshLayers(0); } },
                 () => { if (_hasResult) Ass.ass_layer_sort_light_to_dark(_h); RefreshLayers(0); }
             ), 50);
@@ -237,6 +242,9 @@ namespace AssWin
             if (Ass.ass_bridge_count(_h, idx) <= 0) { Status.Text = "Diese Ebene hat keine manuellen Stege"; return; }
             CommitSettings();
             Ass.ass_bridge_remove_last(_h, idx);
+            // The removed bridge's ends are not known here, so the removal cannot be undone, and
+            // the history goes: its bridge entries would now take away or add the wrong bridges.
+            _undo.Clear(); _redo.Clear(); UpdateUndoButtons();
             _bridgeStart = null;
             ShowLayer();
             Status.Text = "Letzter Steg entfernt";
