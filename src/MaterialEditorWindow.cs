@@ -131,7 +131,13 @@ namespace AssWin
             m.Frame = P(_frame, m.Frame);
             m.Bleed = P(_bleed, m.Bleed);
             m.Clean = P(_clean, m.Clean);
-            if (_list.Items.Count > _shown && (string)_list.Items[_shown]! != m.Name) _list.Items[_shown] = m.Name;
+            if (_list.Items.Count > _shown && (string)_list.Items[_shown]! != m.Name)
+            {
+                // Replacing the selected entry clears the selection, so it is selected again.
+                int i = _shown; bool selected = _list.SelectedIndex == i;
+                _list.Items[i] = m.Name;
+                if (selected) _list.SelectedIndex = i;
+            }
         }
 
         private void NewMat()
