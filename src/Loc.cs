@@ -445,7 +445,7 @@ internal static class Loc
         ["Ausgabeordner für den Stapel-Export wählen"] = "Choose output folder for batch export",
         ["Stapel-Export startet …"] = "Batch export starting …",
         ["Bild "] = "Image ", [" von "] = " of ",
-        ["Fertig: "] = "Done: ", [" exportiert"] = " exported", ["Fehler"] = "errors",
+        ["Fertig: "] = "Done: ", [" exportiert"] = " exported", [" Fehler"] = " errors",
         ["Erstelle Bericht …"] = "Creating report …",
         ["Projekt-Bericht gespeichert: "] = "Project report saved: ",
         ["Projekt-Bericht · "] = "Project report · ",
@@ -532,10 +532,12 @@ internal static class Loc
     {
         /// <summary>
         /// This field does not keep the element alive. Entries whose element is gone are removed
-        /// only in SetEnglish.
+        /// in SetEnglish, and those of a closed window when it closes.
         /// </summary>
         public WeakReference<DependencyObject> Obj = null!;
         public DependencyProperty Prop = null!;
+        /// <summary>The change handler; the descriptor holds it and the element until Release.</summary>
+        public EventHandler Changed = null!;
         /// <summary>
         /// The last German text seen on the property, never its translation. SetEnglish writes it
         /// back when switching to German. It stays empty while the value is not a string, such as a
@@ -545,9 +547,9 @@ internal static class Loc
     }
 
     /// <summary>
-    /// Grows with every watched property and is pruned only when the language changes. It is static
-    /// and unlocked, so all access has to happen on the UI thread, which WPF also requires for
-    /// GetValue and SetValue on these elements.
+    /// Grows with every watched property and is pruned when the language changes or a tracked
+    /// window closes. It is static and unlocked, so all access has to happen on the UI thread,
+    /// which WPF also requires for GetValue and SetValue on these elements.
     /// </summary>
     private static readonly List<Entry> Entries = new();
     /// <summary>
@@ -639,6 +641,8 @@ internal static class Loc
         // checks for them. This walks the logical tree, so parts built by control templates are
         // not visited.
         TrackOne(root);
+        // A closed window lets go of its texts, so it and its elements can be collected.
+        if (root is Window w) w.Closed += (_, _) => Release(w);
         // GetChildren also yields plain strings and other non-element content, so only dependency
         // objects are followed.
         foreach (var child in LogicalTreeHelper.GetChildren(root))
@@ -680,7 +684,7 @@ internal static class Loc
         // When no descriptor is returned, the current text is still translated once below, but
         // later changes to it are not followed.
         var dpd = DependencyPropertyDescriptor.FromProperty(p, o.GetType());
-        dpd?.AddValueChanged(o, (_, _) =>
+        dpd?.AddValueChanged(o, entry.Changed = (_, _) =>
         {
             // Skips the notification raised by Set's own write.
             if (_setting) return;
@@ -694,6 +698,19 @@ internal static class Loc
         });
         // Empty texts are not written, so unset properties cause no write and no notification.
         if (English && entry.De.Length > 0) Set(o, p, T(entry.De));
+    }
+
+    /// <summary>Stops watching an element and its logical children, and drops their entries.</summary>
+    private static void Release(DependencyObject o)
+    {
+        foreach (var e in Entries.Where(e => e.Obj.TryGetTarget(out var t) && ReferenceEquals(t, o)).ToList())
+        {
+            DependencyPropertyDescriptor.FromProperty(e.Prop, o.GetType())?.RemoveValueChanged(o, e.Changed);
+            Entries.Remove(e);
+        }
+        foreach (var child in LogicalTreeHelper.GetChildren(o))
+            if (child is DependencyObject d)
+                Release(d);
     }
 
     /// <summary>

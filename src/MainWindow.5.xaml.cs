@@ -472,7 +472,7 @@ namespace AssWin
             for (int i = 0; i < n; i++)
                 names[i] = new string(LayerDisplayName(i).Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
             SetBusy(true, "Schreibe PNG-Serie …");
-            int done = await Task.Run(() =>
+            Task<int> work = Task.Run(() =>
             {
                 if (Ass.ass_work_size(h, out int w, out int hh) != 0) return -1;
                 Directory.CreateDirectory(target);
@@ -516,6 +516,15 @@ namespace AssWin
                 }
                 return count;
             });
+            int done;
+            // A folder that cannot be written or a full disk ends the series with its message.
+            try { done = await work; }
+            catch (Exception ex)
+            {
+                SetBusy(false, "");
+                MessageBox.Show(ex.Message, "Export fehlgeschlagen", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             SetBusy(false, "");
             if (done < 0) { Status.Text = Ass.LastError(); return; }
             Status.Text = $"{done} {Loc.T("PNG-Dateien geschrieben nach ")}{target}";
@@ -530,7 +539,8 @@ namespace AssWin
             var outDlg = new OpenFolderDialog { Title = Loc.T("Ausgabeordner für den Stapel-Export wählen") };
             if (outDlg.ShowDialog(this) != true) return;
             string root = Path.Combine(outDlg.FolderName, "Stapel_" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-            Directory.CreateDirectory(root);
+            try { Directory.CreateDirectory(root); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Export fehlgeschlagen", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             int done = 0, failed = 0, total = dlg.FileNames.Length;
             // Stapel: jedes Bild bekommt eine eigene Sitzung, nichts am Hauptfenster ändern
             SetBusy(true, "Stapel-Export startet …");
@@ -566,7 +576,7 @@ namespace AssWin
                 }
             }
             finally { _h = keep; SetBusy(false, ""); }
-            Status.Text = $"{Loc.T("Fertig: ")}{done}{Loc.T(" von ")}{total}{Loc.T(" exportiert")}" + (failed > 0 ? $", {failed} {Loc.T("Fehler")}" : "") + $" → {root}";
+            Status.Text = $"{Loc.T("Fertig: ")}{done}{Loc.T(" von ")}{total}{Loc.T(" exportiert")}" + (failed > 0 ? $", {failed}{Loc.T(" Fehler")}" : "") + $" → {root}";
         }
 
         private async void Report_Click(object sender, RoutedEventArgs e)
