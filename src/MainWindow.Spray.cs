@@ -106,12 +106,14 @@ public partial class MainWindow
         CalibBtn.IsEnabled = true;
         if (rc != 0) { CalibNote.Text = Ass.LastError(); return; }
 
+        // A profile that cannot be written still applies now, and the note tells why it was not saved.
+        string saved = Loc.T("Profil gespeichert: ");
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ProfilePath));
             File.WriteAllText(ProfilePath, JsonSerializer.Serialize(outv));
         }
-        catch { }
+        catch (Exception ex) { saved = ex.Message + " "; }
 
         AddMineGun(outv);
         // First always finds the entry that AddMineGun has just added.
@@ -119,7 +121,7 @@ public partial class MainWindow
             .First(i => (i.Tag as string) == "mine");
         // The numbers use the current culture's decimal separator.
         var inv = System.Globalization.CultureInfo.CurrentCulture;
-        CalibNote.Text = Loc.T("Profil gespeichert: ")
+        CalibNote.Text = saved
             + $"{Loc.T("Weichheit")} {outv[0].ToString("0.0", inv)} · {Loc.T("Körnung")} {outv[1].ToString("0.00", inv)} · {Loc.T("Spritzer")} {outv[2].ToString("0.00", inv)}. "
             + Loc.T("Richtwert aus einem Foto.");
         // The spray is recomputed with the new profile.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Windows;
 
 namespace AssWin
 {
@@ -58,7 +59,8 @@ namespace AssWin
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(Items));
             }
-            catch { /* ignore */ }
+            // The list in memory stays; the user is told that it could not be written.
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Materialprofile", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
 
         /// <summary>

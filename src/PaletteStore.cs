@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Windows;
 
 namespace AssWin
 {
@@ -68,7 +69,8 @@ namespace AssWin
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(Palettes));
             }
-            catch { /* ignore */ }
+            // The list in memory stays; the user is told that it could not be written.
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Paletten verwalten", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
 
         /// <summary>Hands the palettes to a session, in the same JSON form as the defaults.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Windows;
 
 namespace AssWin
 {
@@ -46,7 +47,8 @@ namespace AssWin
                 Directory.CreateDirectory(Dir);
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(Items));
             }
-            catch { /* ignore */ }
+            // The list in memory stays; the user is told that it could not be written.
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Voreinstellung", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
 
         /// <summary>None stored, or unreadable, means off.</summary>
