@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     }
 
     internal static string D2(double v) => v.ToString("0.00", CultureInfo.CurrentCulture) + " €";
-    internal static string D4(double v) => v.ToString("0.00", CultureInfo.CurrentCulture) + " €";
+    internal static string D4(double v) => v.ToString("0.0000", CultureInfo.CurrentCulture) + " €";
 
     private sealed record UndoEntry(Action Undo, Action Redo);
 

@@ -97,6 +97,7 @@ public partial class MainWindow : Window
         if (!_hasResult || _sprayBusy) return;
         _sprayBusy = true;
         _sprayTimer.Stop();
+        SprayPlayButton.Content = "▶ Abspielen";
         ApplySettings();       // spray settings live in the engine's settings object
         ApplySpraySettings();
         Status.Text = "Simulation wird berechnet …";
