@@ -547,6 +547,7 @@ namespace AssWin
             // The outer finally restores the main handle again even if an exception leaves the
             // loop.
             long keep = _h;
+            var stems = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 for (int i = 0; i < total; i++)
@@ -568,7 +569,11 @@ namespace AssWin
                         finally { _h = keep; }
                         if (stat != 0) { failed++; continue; }
                         if (await Task.Run(() => Ass.ass_compute(s)) <= 0) { failed++; continue; }
-                        string target = Path.Combine(root, Path.GetFileNameWithoutExtension(file));
+                        // Two images of one name (logo.png, logo.jpg) would write the same files, so
+                        // the second keeps its extension in the name.
+                        string stem = Path.GetFileNameWithoutExtension(file);
+                        if (!stems.Add(stem)) stem += "_" + Path.GetExtension(file).TrimStart('.');
+                        string target = Path.Combine(root, stem);
                         if (Ass.ass_export(s, target) < 0) { failed++; continue; }
                         done++;
                     }
@@ -588,10 +593,10 @@ namespace AssWin
                 Filter = "PDF (*.pdf)|*.pdf", DefaultExt = ".pdf",
                 FileName = _lastBase + "_Bericht.pdf"
             };
-            // If the plan is missing it is computed first; on failure the report is abandoned.
+            // The plan is computed anew for the current layers; on failure the report is abandoned.
             if (dlg.ShowDialog(this) != true) return;
-            // Wirtschaftlichkeit berechnen, falls noch nicht geschehen
-            if (_ws == null && !await RunWorkshopAsync()) return;
+            // Wirtschaftlichkeit berechnen
+            if (!await RunWorkshopAsync()) return;
             SetBusy(true, "Erstelle Bericht …");
             string done = "";
             try
