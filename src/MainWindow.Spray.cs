@@ -64,12 +64,15 @@ public partial class MainWindow
         float[] luma;
         try
         {
+            // The photo is turned upright by its EXIF orientation first, as an imported image is.
+            string upright = ConvertToPng(dlg.FileName);
             var src = new BitmapImage();
             src.BeginInit();
             // OnLoad reads the whole file up front, so the file is not held open afterwards.
             src.CacheOption = BitmapCacheOption.OnLoad;
-            src.UriSource = new Uri(dlg.FileName);
+            src.UriSource = new Uri(upright);
             src.EndInit();
+            File.Delete(upright);
             src.Freeze();
             CalibPhoto.Source = src;
 
