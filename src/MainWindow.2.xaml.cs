@@ -523,6 +523,8 @@ public partial class MainWindow : Window
     /// <summary>Paletten-Auswahl ohne Berechnung neu aufbauen (kein Anwenden).</summary>
     private void RebuildPaletteBox(int select)
     {
+        // A caller that is restoring settings (the reset) keeps its flag.
+        bool was = _restoring;
         _restoring = true;
         try
         {
@@ -532,7 +534,7 @@ public partial class MainWindow : Window
             if (PaletteBox.Items.Count > 0)
                 PaletteBox.SelectedIndex = Math.Clamp(select, 0, PaletteBox.Items.Count - 1);
         }
-        finally { _restoring = false; }
+        finally { _restoring = was; }
         _current = CaptureSettings();   // Palettenwechsel zählt nicht als Aufbereitungs-Änderung
     }
 
