@@ -320,6 +320,8 @@ public partial class MainWindow : Window
 
     private void DoUndo()
     {
+        // Undo and redo wait while the core is busy, from the buttons as from the keys.
+        if (!SettingsPanel.IsEnabled) return;
         _commitTimer.Stop();
         // Flushes an edit still waiting on the commit timer, so it becomes its own top entry.
         // Otherwise undo would pop the older entry and silently throw away that pending edit.
@@ -327,6 +329,7 @@ public partial class MainWindow : Window
         if (_undo.Count == 0) return;
         var entry = _undo.Pop();
         entry.Undo();
+        _dirty = true;
         _redo.Push(entry);
         UpdateUndoButtons();
         Status.Text = "Rückgängig gemacht";
@@ -334,6 +337,7 @@ public partial class MainWindow : Window
 
     private void DoRedo()
     {
+        if (!SettingsPanel.IsEnabled) return;
         _commitTimer.Stop();
         // Same flush as in undo. A pending edit then clears the redo stack through PushUndo, which
         // leaves nothing to redo.
@@ -341,6 +345,7 @@ public partial class MainWindow : Window
         if (_redo.Count == 0) return;
         var entry = _redo.Pop();
         entry.Redo();
+        _dirty = true;
         _undo.Push(entry);
         UpdateUndoButtons();
         Status.Text = "Wiederholt";

@@ -57,7 +57,7 @@ public partial class MainWindow
     {
         Busy.IsIndeterminate = on;
         Busy.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
-        // The keyboard shortcuts test SettingsPanel.IsEnabled, so they pause while busy too.
+        // Undo and redo (buttons and keys) test SettingsPanel.IsEnabled, so they pause while busy too.
         SettingsPanel.IsEnabled = !on;
         if (!string.IsNullOrEmpty(text)) Status.Text = text;
     }
