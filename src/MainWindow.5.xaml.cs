@@ -521,11 +521,10 @@ namespace AssWin
             try { done = await work; }
             catch (Exception ex)
             {
-                SetBusy(false, "");
                 MessageBox.Show(ex.Message, "Export fehlgeschlagen", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            SetBusy(false, "");
+            finally { SetBusy(false, ""); }
             if (done < 0) { Status.Text = Ass.LastError(); return; }
             Status.Text = $"{done} {Loc.T("PNG-Dateien geschrieben nach ")}{target}";
         }
