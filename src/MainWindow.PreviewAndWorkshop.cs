@@ -285,7 +285,7 @@ namespace AssWin
         /// The first layer gets no overspray text. Ratios above 0.06 count as high and above 0.02
         /// as medium. The returned string, including its leading separator, is the Loc.T key.
         /// </summary>
-        private static string OversprayText(WsLayer l, int i)
+        private static string OversprayText(WorkshopLayer l, int i)
             => i == 0 ? "" : l.Ratio > 0.06 ? " · Überspray hoch: abkleben"
                : l.Ratio > 0.02 ? " · Überspray mittel" : " · Überspray niedrig";
 

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     bool _restoring;
     bool _partBusy;
 
-    WsData? _ws;
+    WorkshopData? _ws;
     long _h;
     bool _hasImage, _hasResult;
     bool _drag;

@@ -64,12 +64,12 @@ public partial class MainWindow : Window
         });
         WorkshopBtn.IsEnabled = true;
         if (json == "") { Status.Text = Ass.LastError(); return false; }
-        var data = new WsData();
+        var data = new WorkshopData();
         using (var doc = System.Text.Json.JsonDocument.Parse(json))
         {
             var root = doc.RootElement;
             foreach (var lyr in root.GetProperty("layers").EnumerateArray())
-                data.Layers.Add(new WsLayer
+                data.Layers.Add(new WorkshopLayer
                 {
                     R = lyr.GetProperty("r").GetInt32(), G = lyr.GetProperty("g").GetInt32(), B = lyr.GetProperty("b").GetInt32(),
                     Area = lyr.GetProperty("area").GetDouble(), Ml = lyr.GetProperty("ml").GetDouble(),
