@@ -242,22 +242,21 @@ namespace AssWin
             UpdateTileInfo();
         }
 
-        /// <summary>Die feine Spitze und ihr mittlerer Sprühabstand, passend zur
-        /// gewählten Pistole.</summary>
-        private (double nozzleMm, double patternMm) SprayFanNozzle()
+        /// <summary>Sprühkegel und Düse der gewählten Pistole, beide in mm.</summary>
+        private (double fanMm, double nozzleMm) SprayFanNozzle()
         {
-            // Fallback nozzle width is eight times the softness slider, at least 10. Gun data
-            // entries 4 and 5 override nozzle and distance only when the array is long enough. An
+            // Fallback fan width is eight times the softness slider, at least 10. Gun data
+            // entries 4 and 5 override fan and nozzle only when the array is long enough. An
             // unknown tag yields a default tuple with a null array, so the defaults stay.
-            double spitze = Math.Max(10, SpraySoftSlider.Value * 8.0);
-            double abstand = 0.35;
+            double fan = Math.Max(10, SpraySoftSlider.Value * 8.0);
+            double nozzle = 0.35;
             if (SprayGunBox.SelectedItem is ComboBoxItem ci)
             {
-                var g = _guns.FirstOrDefault(x => x.Item1 == ci.Tag as string);
-                if (g.Item3 != null && g.Item3.Length > 5) abstand = g.Item3[5];
-                if (g.Item3 != null && g.Item3.Length > 4) spitze = g.Item3[4];
+                var g = _guns.FirstOrDefault(x => x.Id == ci.Tag as string);
+                if (g.Vals != null && g.Vals.Length > 5) nozzle = g.Vals[5];
+                if (g.Vals != null && g.Vals.Length > 4) fan = g.Vals[4];
             }
-            return (spitze, abstand);
+            return (fan, nozzle);
         }
 
         /// <summary>

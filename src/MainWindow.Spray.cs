@@ -37,7 +37,7 @@ public partial class MainWindow
     {
         // At most one "mine" entry is kept. Its fourth value is the flow slider setting at the
         // time it is added.
-        _guns.RemoveAll(x => x.Item1 == "mine");
+        _guns.RemoveAll(x => x.Id == "mine");
         _guns.Add(("mine", "Mein Profil", new[] { p[0], p[1], p[2], SprayFlowSlider.Value }));
 
         // The matches are copied with ToList, because items cannot be removed while the collection

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         ApplySettings();
         long h = _h;
         double web = Math.Max(0.2, Num(MinWebBox, 1.2));
-        var (fan, noz) = SprayFanNozzle();
+        var (fan, nozzle) = SprayFanNozzle();
         WorkshopBtn.IsEnabled = false;
         Status.Text = "Werkstatt wird analysiert …";
         string json = await Task.Run(() =>
@@ -56,10 +56,10 @@ public partial class MainWindow : Window
             // Two-call pattern: a null buffer queries the UTF-8 length, and a negative length
             // means failure. One spare byte goes to the native side, but only len bytes are
             // decoded.
-            int len = Ass.ass_workshop(h, web, fan, noz, null, 0);
+            int len = Ass.ass_workshop(h, web, fan, nozzle, null, 0);
             if (len < 0) return "";
             var buf = new byte[len + 1];
-            Ass.ass_workshop(h, web, fan, noz, buf, buf.Length);
+            Ass.ass_workshop(h, web, fan, nozzle, buf, buf.Length);
             return Encoding.UTF8.GetString(buf, 0, len);
         });
         WorkshopBtn.IsEnabled = true;
