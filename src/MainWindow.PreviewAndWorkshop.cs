@@ -317,24 +317,24 @@ namespace AssWin
             UpdateOverlay();
         }
 
-        // ---- Kosten & Familien-Aufteilung ------------------------------------
+        // ---- Kosten & Kachel-Aufteilung ------------------------------------
 
-        /// <summary>Familie insgesamt und je Tier: Folie, Schneidzeit, Farbe.</summary>
-        private (double foils, double cutSec, double paint, int fam, int sec, double secTier) Costs()
+        /// <summary>Kosten je Motiv (Folie, Schneiden, Farbe), dazu Folienzahl, Schneidzeit und Schnittweg.</summary>
+        private (double foils, double cutting, double paint, int foilCount, int cutSeconds, double cutMeters) Costs()
         {
-            var (mm_w_, mm_h_) = MotifMM();
+            var (motifW, motifH) = MotifMM();
             double marg = Num(FrameMargin, 20);
             // Foil area in m² including the margin on every side. For 200 × 100 mm with 20 mm
             // margin: 240 × 140 = 33600 mm² = 0.0336 m², multiplied by foil count and price.
-            double fa = (mm_w_ + 2 * marg) * (mm_h_ + 2 * marg) / 1e6;
+            double fa = (motifW + 2 * marg) * (motifH + 2 * marg) / 1e6;
             int n = Math.Max(0, Ass.ass_foil_count(_h));
-            Ass.ass_cut_stats(_h, out double sec_tier, out int sec_all);
+            Ass.ass_cut_stats(_h, out double cutMeters, out int cutSeconds);
             double foilC = fa * n * Num(FoilPriceBox, 12);
             // Cutting seconds converted to hours and multiplied by the hourly rate.
-            double hourly = sec_all / 3600.0 * Num(HourlyBox, 30);
+            double cutC = cutSeconds / 3600.0 * Num(HourlyBox, 30);
             // Paint total in ml times price per ml; 0 until the workshop has run.
             double paintC = (_ws?.Total ?? 0) * Num(PaintPriceBox, 0.6);
-            return (foilC, hourly, paintC, n, sec_all, sec_tier);
+            return (foilC, cutC, paintC, n, cutSeconds, cutMeters);
         }
 
         private void UpdateCostInfo()
@@ -347,18 +347,18 @@ namespace AssWin
         private string CostText()
         {
             var c = Costs();
-            return Loc.T("Folie ") + D2(c.foils) + " · " + Loc.T("Schneiden ") + D2(c.cutSec) + " · " + Loc.T("Farbe ") + D2(c.paint)
-                          + "\n" + Loc.T("Summe ≈ ") + D2(c.foils + c.cutSec + c.paint) + Loc.T(" je Motiv");
+            return Loc.T("Folie ") + Euro2(c.foils) + " · " + Loc.T("Schneiden ") + Euro2(c.cutting) + " · " + Loc.T("Farbe ") + Euro2(c.paint)
+                          + "\n" + Loc.T("Summe ≈ ") + Euro2(c.foils + c.cutting + c.paint) + Loc.T(" je Motiv");
         }
 
         /// <summary>Aufteilung großer Motive in Kacheln: Kachelzahl und Größe.</summary>
-        private (int cols, int rows, double cw, double rh, double top, double bot) TilePlan()
+        private (int cols, int rows, double tileW, double tileH, double stepW, double stepH) TilePlan()
         {
-            var (mm_w_, mm_h_) = MotifMM();
+            var (motifW, motifH) = MotifMM();
             double marg = Num(FrameMargin, 20);
             double ov = Math.Max(0, Num(TileOvBox, 10));
             // (Kacheln, Idealgröße, Schrittweite nach Abzug des Überlaufs) je Achse
-            (int n, double ideal, double rest) Split(double total, double usable)
+            (int n, double ideal, double step) Split(double total, double usable)
             {
                 if (total <= usable) return (1, total, total);
                 // Each tile after the first adds only usable − ov of new length. With 1000 mm
@@ -375,12 +375,11 @@ namespace AssWin
             // or negative, however large the margin or overlap.
             double usableW = Math.Max(ov * 2 + 10, bedW - 2 * marg);
             double usableH = Math.Max(ov * 2 + 10, bedH - 2 * marg);
-            var (cols, cw, rw) = Split(mm_w_, usableW);
-            var (rows, rh, rhh) = Split(mm_h_, usableH);
-            // The last two values are the column and row step widths (tile size minus overlap),
-            // not top or bottom edges; UpdateOverlay uses them as the distance between tile
-            // origins.
-            return (cols, rows, cw, rh, rw, rhh);
+            var (cols, tileW, stepW) = Split(motifW, usableW);
+            var (rows, tileH, stepH) = Split(motifH, usableH);
+            // A step is the tile size minus the overlap; UpdateOverlay uses it as the distance
+            // between tile origins.
+            return (cols, rows, tileW, tileH, stepW, stepH);
         }
 
         /// <summary>Kachelinformation: Anzahl und Größe der Teilstücke.</summary>
@@ -394,7 +393,7 @@ namespace AssWin
             var plan = TilePlan();
             TileInfo.Text = (plan.cols * plan.rows) <= 1
                 ? Loc.T("Das Motiv passt auf eine Folie – keine Aufteilung nötig.")
-                : $"{plan.cols} × {plan.rows} = {plan.cols * plan.rows} {Loc.T("Kacheln")} ({Fmt(plan.cw, "0")} × {Fmt(plan.rh, "0")} mm)";
+                : $"{plan.cols} × {plan.rows} = {plan.cols * plan.rows} {Loc.T("Kacheln")} ({Fmt(plan.tileW, "0")} × {Fmt(plan.tileH, "0")} mm)";
             UpdateOverlay();
         }
 
@@ -419,7 +418,7 @@ namespace AssWin
                         // overlap by the overlap width.
                         for (int r = 0; r < plan.rows; r++)
                             for (int c = 0; c < plan.cols; c++)
-                                WorkOv.Tiles.Add(new Rect(c * plan.top / s, r * plan.bot / s, plan.cw / s, plan.rh / s));
+                                WorkOv.Tiles.Add(new Rect(c * plan.stepW / s, r * plan.stepH / s, plan.tileW / s, plan.tileH / s));
                     }
                 }
             }

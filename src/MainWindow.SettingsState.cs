@@ -18,8 +18,8 @@ public partial class MainWindow : Window
         _commitTimer.Stop(); _commitTimer.Start();
     }
 
-    internal static string D2(double v) => v.ToString("0.00", CultureInfo.CurrentCulture) + " €";
-    internal static string D4(double v) => v.ToString("0.0000", CultureInfo.CurrentCulture) + " €";
+    internal static string Euro2(double v) => v.ToString("0.00", CultureInfo.CurrentCulture) + " €";
+    internal static string Euro4(double v) => v.ToString("0.0000", CultureInfo.CurrentCulture) + " €";
 
     private sealed record UndoEntry(Action Undo, Action Redo);
 
