@@ -42,7 +42,7 @@ namespace AssWin
 
             double op = ColorsToggle.IsChecked == true ? OpacitySlider.Value / 100.0 : 0;
             var prev = new byte[n * 4];
-            var progv = new byte[n * 4];
+            var plain = new byte[n * 4];
             for (int y = 0; y < wh; y++)
             {
                 // Nearest-neighbour mapping from work size to image size. The long cast keeps y·oh
@@ -55,7 +55,7 @@ namespace AssWin
                     if (orig == null)
                     {
                         prev[i] = prev[i + 1] = prev[i + 2] = 255; prev[i + 3] = 255;
-                        progv[i] = progv[i + 1] = progv[i + 2] = 255; progv[i + 3] = 255;
+                        plain[i] = plain[i + 1] = plain[i + 2] = 255; plain[i + 3] = 255;
                         continue;
                     }
                     int sx = ow == ww ? x : (int)((long)x * ow / ww);
@@ -66,11 +66,11 @@ namespace AssWin
                         double g = orig[o + c];
                         // Composites over white with alpha scaled by the opacity. For a = 1, op =
                         // 0.4, g = 0 the result is 153. With colours off, op is 0 and the preview
-                        // stays white, while progv always holds the full-opacity image.
+                        // stays white, while plain always holds the full-opacity image.
                         prev[i + c] = (byte)(255 * (1 - a * op) + g * a * op);
-                        progv[i + c] = (byte)(255 * (1 - a) + g * a);
+                        plain[i + c] = (byte)(255 * (1 - a) + g * a);
                     }
-                    prev[i + 3] = 255; progv[i + 3] = 255;
+                    prev[i + 3] = 255; plain[i + 3] = 255;
                 }
             }
             bool cum = CumToggle.IsChecked == true;
@@ -109,8 +109,8 @@ namespace AssWin
             {
                 // Work pixels per millimetre of motif width. For example, 1000 px over 200 mm
                 // gives 5 px/mm, so a 2 mm slider value gives a radius of 5 px.
-                double en = ww / Math.Max(1.0, Num(MotifWidth, 200));
-                int rad = Math.Max(1, (int)Math.Round(ThinSlider.Value * en / 2.0));   // Stegdicke [mm]
+                double pxPerMm = ww / Math.Max(1.0, Num(MotifWidth, 200));
+                int rad = Math.Max(1, (int)Math.Round(ThinSlider.Value * pxPerMm / 2.0));   // Stegdicke [mm]
                 bool[] hot = ThinSpots(motif, ww, wh, rad);
                 for (int k = 0; k < n; k++)
                 {
@@ -133,7 +133,7 @@ namespace AssWin
                     for (int xx = 0; xx < Math.Min(cut, ww); xx++)
                     {
                         int i = (yy * ww + xx) * 4;
-                        prev[i] = progv[i]; prev[i + 1] = progv[i + 1]; prev[i + 2] = progv[i + 2];
+                        prev[i] = plain[i]; prev[i + 1] = plain[i + 1]; prev[i + 2] = plain[i + 2];
                     }
                 for (int yy = 0; yy < wh; yy++)
                     for (int xx = Math.Max(0, cut - 1); xx <= Math.Min(ww - 1, cut); xx++)
@@ -143,9 +143,9 @@ namespace AssWin
                     }
             }
             // Startpunkt der Brücke markieren
-            if (_bridgeStart is var bs && bs.HasValue)
+            if (_bridgeStart is { } bs)
             {
-                int px = (int)bs.Value.Item1, py = (int)bs.Value.Item2;
+                int px = (int)bs.x, py = (int)bs.y;
                 // An 11 × 11 magenta square around the bridge start, clipped at the image edges.
                 for (int yy = Math.Max(0, py - 5); yy <= Math.Min(wh - 1, py + 5); yy++)
                     for (int xx = Math.Max(0, px - 5); xx <= Math.Min(ww - 1, px + 5); xx++)
@@ -168,12 +168,12 @@ namespace AssWin
             // The opening runs separately per axis: horizontal, then vertical. A pixel of the
             // negative survives only if it lies in a run of at least 2r + 1 pixels horizontally
             // and still does after the vertical pass.
-            var cl = Morph(Morph(m, w, h, r, true, true), w, h, r, false, true);
-            cl = Morph(Morph(cl, w, h, r, true, false), w, h, r, false, false);
+            var opened = Morph(Morph(m, w, h, r, true, true), w, h, r, false, true);
+            opened = Morph(Morph(opened, w, h, r, true, false), w, h, r, false, false);
             var spots = new bool[n];
             // Spots are negative pixels removed by the opening, meaning narrower than 2r + 1
             // pixels along at least one axis.
-            for (int i = 0; i < n; i++) spots[i] = m[i] && !cl[i];
+            for (int i = 0; i < n; i++) spots[i] = m[i] && !opened[i];
             return spots;
         }
 
@@ -472,16 +472,16 @@ namespace AssWin
             SetBusy(true, "Schreibe PNG-Serie …");
             Task<int> work = Task.Run(() =>
             {
-                if (Ass.ass_work_size(h, out int w, out int hh) != 0) return -1;
+                if (Ass.ass_work_size(h, out int w, out int ht) != 0) return -1;
                 Directory.CreateDirectory(target);
                 int count = 0;
-                var m = new byte[w * hh];
+                var m = new byte[w * ht];
                 for (int i = 0; i < n; i++)
                 {
                     long v = Ass.ass_layer_color(h, i);
                     // The byte casts keep only the low 8 bits, splitting 0xRRGGBB into its
                     // channels.
-                    byte r = (byte)(v >> 16), g = (byte)(v >> 8), bl = (byte)v;
+                    byte r = (byte)(v >> 16), g = (byte)(v >> 8), b = (byte)v;
                     for (int part = 0; part < 2; part++)
                     {
                         // Part B is written only for layers that report one.
@@ -498,10 +498,10 @@ namespace AssWin
                                            : Ass.ass_layer_mask(h, i, part, m, m.Length)) < 0) continue;
                             // The pixel buffer is recreated for each file, so pixels outside the
                             // mask stay transparent; the mask buffer m is reused.
-                            var pix = new byte[w * hh * 4];
+                            var pix = new byte[w * ht * 4];
                             for (int k = 0, o = 0; k < m.Length; k++, o += 4)
-                                if (m[k] == 255) { pix[o] = bl; pix[o + 1] = g; pix[o + 2] = r; pix[o + 3] = 255; }
-                            var src = BitmapSource.Create(w, hh, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pix, w * 4);
+                                if (m[k] == 255) { pix[o] = b; pix[o + 1] = g; pix[o + 2] = r; pix[o + 3] = 255; }
+                            var src = BitmapSource.Create(w, ht, 96, 96, PixelFormats.Bgra32, null, pix, w * 4);
                             src.Freeze();
                             var enc = new PngBitmapEncoder();
                             enc.Frames.Add(BitmapFrame.Create(src));
@@ -598,8 +598,8 @@ namespace AssWin
             string done = "";
             try
             {
-                var sheets = await CheckExportAsync();
-                WriteReport(dlg.FileName, sheets);
+                var findings = await CheckExportAsync();
+                WriteReport(dlg.FileName, findings);
                 done = Loc.T("Projekt-Bericht gespeichert: ") + Path.GetFileName(dlg.FileName);
             }
             catch (Exception ex)
