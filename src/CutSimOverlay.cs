@@ -6,13 +6,13 @@ using System.Windows;
 using System.Windows.Media;
 
 /// <summary>
-/// Animacja drogi narzędzia: ścieżki rysowane po kolei według postępu P,
+/// Animacja drogi narzędzia: ścieżki rysowane po kolei według postępu Progress,
 /// bieżąca ścieżka częściowo, z zaznaczoną końcówką narzędzia.
 /// </summary>
 public class CutSimOverlay : FrameworkElement
 {
     public List<double[]> Paths = new();
-    public double WorkW, WorkH, P;
+    public double WorkW, WorkH, Progress;
     /// <summary>Rysuj tylko w zakładce symulacji.</summary>
     public bool Active;
 
@@ -28,9 +28,9 @@ public class CutSimOverlay : FrameworkElement
         Point Pt(double[] a, int k) => new(ox + a[k * 2] * sc, oy + a[k * 2 + 1] * sc);
         dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(115, 0, 0, 0)), null, new Rect(ox, oy, WorkW * sc, WorkH * sc));
         int total = Paths.Count;
-        // prog counts finished paths plus a fraction of the next one; e.g. P = 0.5 with 5 paths
+        // prog counts finished paths plus a fraction of the next one; e.g. Progress = 0.5 with 5 paths
         // gives 2.5: two full paths and half of the third.
-        double prog = Math.Min(1.0, P) * total;
+        double prog = Math.Min(1.0, Progress) * total;
         int full = Math.Min(total, (int)prog);
         var geo = new StreamGeometry();
         using (var gc = geo.Open())
@@ -42,7 +42,7 @@ public class CutSimOverlay : FrameworkElement
             }
         geo.Freeze();
         dc.DrawGeometry(null, new Pen(Brushes.Orange, 1.4), geo);
-        // Once P reaches 1 every path is full, and no partial path or tip is drawn.
+        // Once Progress reaches 1 every path is full, and no partial path or tip is drawn.
         if (full < total)
         {
             var pl = Paths[full]; int n = pl.Length / 2;

@@ -30,8 +30,8 @@ public partial class MainWindow : Window
             {
                 // Progress is elapsed seconds divided by 8, so 4 s gives 0.5. The timer runs until
                 // p reaches 1.15, which is 9.2 s after start and 1.2 s past p = 1.
-                double p = (DateTime.Now - _cutStart).TotalSeconds / 8.0;
-                CutOv.P = p;
+                double p = (DateTime.Now - _cutStart).TotalSeconds / CutSeconds;
+                CutOv.Progress = p;
                 CutOv.InvalidateVisual();
                 if (p >= 1.15) StopCutSim();
             };
@@ -54,16 +54,16 @@ public partial class MainWindow : Window
         int part = PartBCheck.IsChecked == true ? 1 : 0;
         // This is a size query with a null buffer. The result sizes a double array, so it is a
         // count of values rather than a byte length.
-        int bytes = Ass.ass_layer_paths(_h, sel.Index, part, null, 0);
-        if (bytes <= 0 || Ass.ass_work_size(_h, out int ww, out int wh) != 0)
+        int count = Ass.ass_layer_paths(_h, sel.Index, part, null, 0);
+        if (count <= 0 || Ass.ass_work_size(_h, out int ww, out int wh) != 0)
         {
             CutSimBtn.IsChecked = false;
             Status.Text = Loc.T("Keine Schnittpfade in dieser Ebene");
             return;
         }
 
-        var flat = new double[bytes];
-        Ass.ass_layer_paths(_h, sel.Index, part, flat, bytes);
+        var flat = new double[count];
+        Ass.ass_layer_paths(_h, sel.Index, part, flat, count);
         CutOv.Paths.Clear();
         // The core returns records laid out as [n, x1, y1, …, xn, yn], one after another. For
         // example, [2, 0, 0, 5, 5] gives one path of two points. Reading stops at a record with
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         }
         CutOv.WorkW = ww;
         CutOv.WorkH = wh;
-        CutOv.P = 0;
+        CutOv.Progress = 0;
         CutOv.Active = true;
         CutSimBtn.IsChecked = true;
         CutSimBtn.Content = Loc.T("■ Stopp");
@@ -163,14 +163,14 @@ public partial class MainWindow : Window
     {
         if (_famPt is not (int ix, int iy)) return;
         var (r, g, b) = EditColor();
-        int id = Ass.ass_family_apply(_h, ix, iy, FamByHue ? 1 : 0, FamTolSlider.Value,
+        int n = Ass.ass_family_apply(_h, ix, iy, FamByHue ? 1 : 0, FamTolSlider.Value,
             FamConn.IsChecked == true ? 1 : 0, FamColorCheck.IsChecked == true ? 1 : 0, r, g, b);
         // The overlay is cleared whether or not anything changed.
         FamilyDiscard();
-        if (id > 0)
+        if (n > 0)
         {
             PushImageUndo();
-            AfterEdit($"Farbfamilie angewendet ({id} Pixel)");
+            AfterEdit($"Farbfamilie angewendet ({n} Pixel)");
         }
         else Status.Text = Loc.T("Nichts geändert");
     }
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
         // This is a radius: hole diameter 8 gives 4, and cross size 10 gives 5.
         double passR = (hole ? Num(HoleDia, 8) : Num(PassSize, 10)) / 2;
         var fmt = FormatSize();
-        var (motif, _, outside, beyondFormat) = FormatOverlay.Layout(motifWmm, motifHmm, fmt, margin, passR, marks);
+        var (sheet, _, outside, beyondFormat) = FormatOverlay.Layout(motifWmm, motifHmm, fmt, margin, passR, marks);
         // Rand um das Bild so weit, dass Passermarken und Format sichtbar bleiben.
         double hostW = ViewHost.ActualWidth, hostH = ViewHost.ActualHeight;
         double pad = 10;
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
                     need = (margin / 2 + Math.Max(Num(PassSize, 10), Num(HoleDia, 8))) * scale;
                 if (fmt != null)
                 {
-                    double over = Math.Max(Math.Max(-motif.X, -motif.Y), Math.Max(motif.Right - motifWmm, motif.Bottom - motifHmm));
+                    double over = Math.Max(Math.Max(-sheet.X, -sheet.Y), Math.Max(sheet.Right - motifWmm, sheet.Bottom - motifHmm));
                     need = Math.Max(need, over * scale);   // Überstand ist in mm, der Rand in Pixeln
                 }
                 // The pad is at least 10 and at most a third of the smaller host side. A 900×600
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
                                        BitmapCacheOption.OnLoad).Frames[0];
 
         // EXIF-Ausrichtung (Tag 274)
-        int tag274 = 1;
+        int orientation = 1;
         // Reading metadata can throw for some formats. Only values 1 to 8 are taken, and anything
         // else leaves 1, which means no change.
         try
@@ -408,17 +408,17 @@ public partial class MainWindow : Window
             if (src.Metadata is BitmapMetadata meta)
                 foreach (var q in new[] { "/app1/ifd/{ushort=274}", "/ifd/{ushort=274}" })
                     if (meta.ContainsQuery(q) && meta.GetQuery(q) is ushort o && o is >= 1 and <= 8)
-                    { tag274 = o; break; }
+                    { orientation = o; break; }
         }
         catch { }
 
         // The image is converted to Bgra32 first, so every source reaches the encoder in one pixel
         // format.
         BitmapSource box = new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0);
-        if (tag274 > 1)
+        if (orientation > 1)
         {
             var g = new TransformGroup();
-            switch (tag274)
+            switch (orientation)
             {
                 case 2: g.Children.Add(new ScaleTransform(-1, 1)); break;
                 case 3: g.Children.Add(new RotateTransform(180)); break;
