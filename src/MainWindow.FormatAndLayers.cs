@@ -606,7 +606,7 @@ public partial class MainWindow : Window
         int nr = c.R, ng = c.G, nb = c.B;
         PushUndo(new UndoEntry(
             () => { if (_hasResult) { Ass.ass_layer_set_color(_h, idx, old.r, old.g, old.b); RefreshLayers(idx); } },
-            () => { if (_hasResult) { Ass.ass_layer_set_color(_h, idx, nr, ng, nb); RefreshLayers(idx); } }), 50);
+            () => { if (_hasResult) { Ass.ass_layer_set_color(_h, idx, nr, ng, nb); RefreshLayers(idx); } }));
         Status.Text = "Ebenenfarbe geändert";
     }
 }

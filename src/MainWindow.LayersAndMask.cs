@@ -36,7 +36,7 @@ namespace AssWin
                     tb.Text = (tb.ToolTip as string)?.StartsWith("Farbe") == true ? li.Hex : li.Title;
                 // Clearing focus raises LostFocus, which runs the commit handler. That is how
                 // Enter applies the edit.
-                System.Windows.Input.Keyboard.ClearFocus();
+                Keyboard.ClearFocus();
                 LayerList.Focus();
                 e.Handled = true;
             }
@@ -86,7 +86,7 @@ namespace AssWin
             PushUndo(new UndoEntry(
                 () => { if (_hasResult) { Ass.ass_layer_set_color(_h, idx, before.R, before.G, before.B); RefreshLayers(idx); } },
                 () => { if (_hasResult) { Ass.ass_layer_set_color(_h, idx, nr, ng, nb);                   RefreshLayers(idx); } }
-            ), 50);
+            ));
             Status.Text = "Ebenenfarbe geändert";
         }
 
@@ -136,7 +136,7 @@ namespace AssWin
             // index.
             PushUndo(new UndoEntry(
                 () => { if (_hasResult) { Ass.ass_layer_move(_h, to, from); RefreshLayers(from); } },
-                () => { if (_hasResult) { Ass.ass_layer_move(_h, from, to); RefreshLayers(to); } }), 50);
+                () => { if (_hasResult) { Ass.ass_layer_move(_h, from, to); RefreshLayers(to); } }));
             Status.Text = "Reihenfolge geändert";
         }
 
@@ -173,7 +173,7 @@ namespace AssWin
                               for (int p = at.IndexOf(t); p > t; p--) { Ass.ass_layer_move(_h, p, p - 1); (at[p], at[p - 1]) = (at[p - 1], at[p]); }
                         RefreshLayers(0); } },
                 () => { if (_hasResult) Ass.ass_layer_sort_light_to_dark(_h); RefreshLayers(0); }
-            ), 50);
+            ));
             Status.Text = "Ebenen von hell nach dunkel sortiert";
         }
 
@@ -230,7 +230,7 @@ namespace AssWin
             PushUndo(new UndoEntry(
                 () => { if (_hasResult) { Ass.ass_bridge_remove_last(_h, idx); ShowLayer(); } },
                 () => { if (_hasResult) { Ass.ass_bridge_add(_h, idx, keep[0], keep[1], keep[2], keep[3], 0, new double[4]); ShowLayer(); } }
-            ), 50);
+            ));
             ShowLayer();
             Status.Text = "Steg gesetzt (Strg+Z nimmt ihn zurück)";
         }
@@ -386,7 +386,7 @@ namespace AssWin
                 else InfoFoils.Text = Loc.T(Ass.ass_has_split(_h) == 0 ? $"{n} Folien" : $"{n} Folien (A/B)");
             }
             // Every info refresh also pushes the preset and motif width into the core.
-            if (_h != IntPtr.Zero)
+            if (_h != 0)
             {
                 Ass.ass_set_string(_h, "presetName", Tag(PresetBox));
                 Ass.ass_set_double(_h, "motifWidthMM", Num(MotifWidth, 200));
@@ -444,7 +444,7 @@ namespace AssWin
             SetMaskStrokes(new List<(double, double, double, bool)>());
             PushUndo(new UndoEntry(
                 () => { SetMaskStrokes(before); RecomputeMask(); },
-                () => { SetMaskStrokes(new List<(double, double, double, bool)>()); RecomputeMask(); }), 50);
+                () => { SetMaskStrokes(new List<(double, double, double, bool)>()); RecomputeMask(); }));
             RecomputeMask();
         }
         private void MaskSize_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -465,14 +465,14 @@ namespace AssWin
                 MaskSubBtn.IsChecked = false;
             }
 
-            MaskSizeBox.Visibility = MaskReset_VisibleCheck();
-            MaskResetBtn.Visibility = MaskReset_VisibleCheck();
+            MaskSizeBox.Visibility = MaskToolVisibility();
+            MaskResetBtn.Visibility = MaskToolVisibility();
             MaskResetBtn.IsEnabled = _maskStrokes.Count > 0;
             // With no mask tool active, the brush ring is removed from the view.
             if (MaskMode == 0) MaskOv.Pointer = null;
             SyncMaskOverlay();
 
-            Visibility MaskReset_VisibleCheck()
+            Visibility MaskToolVisibility()
                 => MaskMode != 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -603,7 +603,7 @@ namespace AssWin
             var before = all.Take(_maskCountBefore).ToList();
             PushUndo(new UndoEntry(
                 () => { SetMaskStrokes(before); RecomputeMask(); },
-                () => { SetMaskStrokes(all);    RecomputeMask(); }), 50);
+                () => { SetMaskStrokes(all);    RecomputeMask(); }));
             UpdateMaskUi();
             RecomputeMask();
         }
@@ -623,17 +623,17 @@ namespace AssWin
             {
                 // The fixed buffers receive NUL-terminated UTF-8 text, and nums[5] is shown as the
                 // nozzle size. A gun whose call returns non-zero is left out.
-                var pb = new byte[64];
-                var eb = new byte[128];
+                var idBuf = new byte[64];
+                var titleBuf = new byte[128];
                 var nums = new double[6];
-                if (Ass.ass_spray_gun(i, pb, pb.Length, eb, eb.Length, nums) == 0)
+                if (Ass.ass_spray_gun(i, idBuf, idBuf.Length, titleBuf, titleBuf.Length, nums) == 0)
                 {
-                    var pid = Cstr(pb);
-                    var name = Cstr(eb);
-                    _guns.Add((pid, name, nums));
+                    var id = Cstr(idBuf);
+                    var name = Cstr(titleBuf);
+                    _guns.Add((id, name, nums));
                     SprayGunBox.Items.Add(new ComboBoxItem
                     {
-                        Tag = pid,
+                        Tag = id,
                         Content = $"{name} (Düse {nums[5].ToString("0.##", System.Globalization.CultureInfo.CurrentCulture)} mm)",
                     });
                 }

@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         // again.
         PushUndo(new UndoEntry(
             () => { Ass.ass_edit_undo(_h); RefreshAfterUndo(); },
-            () => { Ass.ass_edit_redo(_h); RefreshAfterUndo(); }), 50);
+            () => { Ass.ass_edit_redo(_h); RefreshAfterUndo(); }));
     }
 
     void AfterEdit(string text)

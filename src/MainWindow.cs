@@ -69,7 +69,7 @@ namespace AssWin
             RestoreSettings(after);
             // The settings are already restored at this point. The entry only replays before or
             // after on undo and redo.
-            PushUndo(new UndoEntry(() => RestoreSettings(before), () => RestoreSettings(after)), 50);
+            PushUndo(new UndoEntry(() => RestoreSettings(before), () => RestoreSettings(after)));
             UpdateInfo();
             Status.Text = Loc.T("Voreinstellung geladen: ") + p.Name;
         }
