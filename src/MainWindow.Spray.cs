@@ -123,9 +123,9 @@ public partial class MainWindow
         SprayGunBox.SelectedItem = SprayGunBox.Items.OfType<ComboBoxItem>()
             .First(i => (i.Tag as string) == "mine");
         // The numbers use the current culture's decimal separator.
-        var inv = System.Globalization.CultureInfo.CurrentCulture;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
         CalibNote.Text = saved
-            + $"{Loc.T("Weichheit")} {outv[0].ToString("0.0", inv)} · {Loc.T("Körnung")} {outv[1].ToString("0.00", inv)} · {Loc.T("Spritzer")} {outv[2].ToString("0.00", inv)}. "
+            + $"{Loc.T("Weichheit")} {outv[0].ToString("0.0", culture)} · {Loc.T("Körnung")} {outv[1].ToString("0.00", culture)} · {Loc.T("Spritzer")} {outv[2].ToString("0.00", culture)}. "
             + Loc.T("Richtwert aus einem Foto.");
         // The spray is recomputed with the new profile.
         SprayRun_Click(sender, e); // Neu rechnen

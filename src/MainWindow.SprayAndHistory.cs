@@ -14,11 +14,11 @@ public partial class MainWindow : Window
     private void UpdateSprayLabels()
     {
         if (SpraySoftLabel is null || SprayFlowLabel is null) return;
-        var inv = System.Globalization.CultureInfo.CurrentCulture;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
         SpraySoftLabel.Text = $"Weichheit (Düsenabstand): {(int)SpraySoftSlider.Value}";
-        SprayGrainLabel.Text = "Körnung: " + SprayGrainSlider.Value.ToString("0.00", inv);
-        SpraySpatterLabel.Text = "Spritzer: " + SpraySpatterSlider.Value.ToString("0.00", inv);
-        SprayFlowLabel.Text = "Farbdeckung: " + SprayFlowSlider.Value.ToString("0.00", inv);
+        SprayGrainLabel.Text = "Körnung: " + SprayGrainSlider.Value.ToString("0.00", culture);
+        SpraySpatterLabel.Text = "Spritzer: " + SpraySpatterSlider.Value.ToString("0.00", culture);
+        SprayFlowLabel.Text = "Farbdeckung: " + SprayFlowSlider.Value.ToString("0.00", culture);
     }
 
     private void SprayGun_Changed(object sender, SelectionChangedEventArgs e)
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         Ass.ass_set_double(_h, "sprayGrain", SprayGrainSlider.Value);
         Ass.ass_set_double(_h, "spraySpatter", SpraySpatterSlider.Value);
         Ass.ass_set_double(_h, "sprayFlow", SprayFlowSlider.Value);
-        Ass.ass_set_double(_h, "spraySeed", (double)_spraySeed);
+        Ass.ass_set_double(_h, "spraySeed", _spraySeed);
         // When nothing is selected, "custom" is sent.
         Ass.ass_set_string(_h, "sprayGunID", (SprayGunBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "custom");
     }
@@ -128,12 +128,12 @@ public partial class MainWindow : Window
     private void ShowSpray(int stage)
     {
         if (_sprayStages <= 0 ||
-            Ass.ass_work_size(_h, out int w, out int hh) != 0) return;
+            Ass.ass_work_size(_h, out int w, out int h) != 0) return;
         // BGRA uses 4 bytes per pixel, for example 800 × 600 × 4 = 1,920,000 bytes.
-        var buf = new byte[w * hh * 4];
+        var buf = new byte[w * h * 4];
         // On a nonzero result the previous preview stays as it is.
         if (Ass.ass_spray_stage_bgra(_h, stage, buf, buf.Length) != 0) return;
-        Preview.Source = MakeBitmap(w, hh, buf);
+        Preview.Source = MakeBitmap(w, h, buf);
         SprayStageLabel.Text = stage == 0
             ? "Schritt: nackter Malgrund"
             : stage == _sprayStages - 1
