@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -9,7 +11,7 @@ using System.Windows.Media;
 namespace AssWin
 {
     /// <summary>
-    /// F. Voreinstellungen: speichern, laden, löschen.
+    /// Voreinstellungen: speichern, laden, löschen.
     /// </summary>
     public partial class MainWindow
     {
@@ -90,7 +92,7 @@ namespace AssWin
     }
 
     /// <summary>
-    /// G. Hilfe im Menü: Bedienungsanleitung (die PDF neben dem Programm),
+    /// Hilfe im Menü: Bedienungsanleitung (die PDF neben dem Programm),
     /// Kurzbeschreibungen ein- oder ausschalten.
     /// </summary>
     public partial class MainWindow
@@ -160,13 +162,12 @@ namespace AssWin
             PresetStore.SaveInfo(on);
         }
 
-        private static System.Collections.Generic.IEnumerable<Expander> AllExpanders(
-            System.Windows.DependencyObject root)
+        private static IEnumerable<Expander> AllExpanders(DependencyObject root)
         {
-            int n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+            int n = VisualTreeHelper.GetChildrenCount(root);
             for (int i = 0; i < n; i++)
             {
-                var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+                var child = VisualTreeHelper.GetChild(root, i);
                 // Only expanders with a section key are returned, but the search still continues
                 // inside them.
                 if (child is Expander ex && Section.GetKey(ex) != null) yield return ex;
@@ -175,14 +176,14 @@ namespace AssWin
         }
 
         /// <summary>
-        /// I. Prüfung vor dem Export: meldet, was beim Schneiden schiefgehen
+        /// Prüfung vor dem Export: meldet, was beim Schneiden schiefgehen
         /// kann (frei liegende Inseln, winzige Öffnungen, Übergröße fürs
         /// Plotterbett).
         /// </summary>
-        private async System.Threading.Tasks.Task<System.Collections.Generic.List<string>> CheckExportAsync()
+        private async Task<List<string>> CheckExportAsync()
         {
-            var issues = new System.Collections.Generic.List<string>();
-            if (FormatWarn.Visibility == System.Windows.Visibility.Visible && FormatWarn.Text.Length > 0)
+            var issues = new List<string>();
+            if (FormatWarn.Visibility == Visibility.Visible && FormatWarn.Text.Length > 0)
                 issues.Add(FormatWarn.Text);
 
             int n = Ass.ass_layer_count(_h);
@@ -217,9 +218,9 @@ namespace AssWin
             bool split = Ass.ass_has_split(h) != 0;
             var names = new string[n];
             for (int i = 0; i < n; i++) names[i] = LayerDisplayName(i);
-            var res = await System.Threading.Tasks.Task.Run(() =>
+            var res = await Task.Run(() =>
             {
-                var r = new System.Collections.Generic.List<(int kind, int holes, int islands)>();
+                var r = new List<(int kind, int holes, int islands)>();
                 // One buffer is reused for every layer. Each mask call overwrites it.
                 byte[] mask = new byte[w * ht];
                 for (int i = 0; i < n; i++)
@@ -262,7 +263,7 @@ namespace AssWin
             if (foil == 0) return (2, 0, 0);           // keine Folie
             if (foil == m.Length) return (1, 0, 0);    // nichts zu schneiden
             var seen = new bool[m.Length];
-            var stack = new System.Collections.Generic.Stack<int>();
+            var stack = new Stack<int>();
             int holes = 0, islands = 0;
             for (int start = 0; start < m.Length; start++)
             {
