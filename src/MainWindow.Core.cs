@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
@@ -125,7 +126,7 @@ namespace AssWin
             // and 1 is used when it is not an integer.
             Ass.ass_set_double(_h, "subFoilCount",
                 AdhesiveCheck.IsChecked == true || BleachCheck.IsChecked == true
-                    ? 1 : (int.TryParse(Tag(SubFoilBox), out int _n) ? _n : 1));
+                    ? 1 : (int.TryParse(Tag(SubFoilBox), out int count) ? count : 1));
             Ass.ass_set_double(_h, "stableBridges", StableCheck.IsChecked == true ? 1 : 0);
             Ass.ass_set_double(_h, "maxSpanMM", SpanSlider.Value);
             // Negative input is sent as 0, so "-5" becomes 0.
@@ -278,11 +279,10 @@ namespace AssWin
         // Nur die Einstellungen, die die Oberfläche kennt; unbekannte Felder bleiben unangetastet.
         private void ReadProjectIntoControls(string path)
         {
-            using (System.Text.Json.JsonDocument doc =
-                   System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)))
+            using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path)))
             {
-                System.Text.Json.JsonElement root = doc.RootElement;
-                if (root.TryGetProperty("motifWidthMM", out System.Text.Json.JsonElement v))
+                JsonElement root = doc.RootElement;
+                if (root.TryGetProperty("motifWidthMM", out JsonElement v))
                     MotifWidth.Text = Inv(v.GetDouble());
                 if (root.TryGetProperty("kLayers", out v))
                     KSlider.Value = Math.Clamp(v.GetInt32(), 1, 16);
@@ -297,72 +297,72 @@ namespace AssWin
                 StableCheck.IsChecked = true;
                 SpanSlider.Value = 60;
                 MaxBridgeBox.Text = "0";
-                if (root.TryGetProperty("maxBridgeLengthMM", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number)
+                if (root.TryGetProperty("maxBridgeLengthMM", out v) && v.ValueKind == JsonValueKind.Number)
                     MaxBridgeBox.Text = Inv(Math.Max(0, v.GetDouble()));
                 // A missing key or any value other than true unchecks the box.
                 RemoveBgCheck.IsChecked = root.TryGetProperty("removeBackground", out v)
-                                          && v.ValueKind == System.Text.Json.JsonValueKind.True;
+                                          && v.ValueKind == JsonValueKind.True;
                 if (root.TryGetProperty("isBleachMode", out v))
                     BleachCheck.IsChecked = v.GetBoolean();
                 if (root.TryGetProperty("isAdhesive", out v)
-                    && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                    && v.ValueKind is JsonValueKind.True or JsonValueKind.False)
                     AdhesiveCheck.IsChecked = v.GetBoolean();
-                if (root.TryGetProperty("bridgeStyle", out v) && v.ValueKind == System.Text.Json.JsonValueKind.String)
+                if (root.TryGetProperty("bridgeStyle", out v) && v.ValueKind == JsonValueKind.String)
                     SelectTag(StyleBox, v.GetString() ?? "");
-                if (root.TryGetProperty("settings", out System.Text.Json.JsonElement st)
-                    && st.ValueKind == System.Text.Json.JsonValueKind.Object)
+                if (root.TryGetProperty("settings", out JsonElement st)
+                    && st.ValueKind == JsonValueKind.Object)
                 {
-                    if (st.TryGetProperty("substrate", out v) && v.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (st.TryGetProperty("substrate", out v) && v.ValueKind == JsonValueKind.String)
                         SelectTag(SubstrateBox, v.GetString() ?? "");
                     if (st.TryGetProperty("frameMarginMM", out v))
                         FrameMargin.Text = Inv(v.GetDouble());
                     // A missing or non-numeric tolerance resets to 10. Numbers are clamped to
                     // 0..20.
-                    TolSlider.Value = st.TryGetProperty("substrateToleranceDE", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number
+                    TolSlider.Value = st.TryGetProperty("substrateToleranceDE", out v) && v.ValueKind == JsonValueKind.Number
                                       ? Math.Clamp(v.GetDouble(), 0, 20) : 10;
-                    SelectTag(FormatBox, st.TryGetProperty("formatID", out v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "none" : "none");
+                    SelectTag(FormatBox, st.TryGetProperty("formatID", out v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "none" : "none");
                     // If the stored format ID leaves nothing selected, the first entry is taken
                     // instead.
                     if (FormatBox.SelectedIndex < 0) FormatBox.SelectedIndex = 0;
                     if (st.TryGetProperty("formatLandscape", out v)
-                        && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                        && v.ValueKind is JsonValueKind.True or JsonValueKind.False)
                     {
                         // Both radio buttons are set explicitly, so they always stay opposite.
                         FormatLandscape.IsChecked = v.GetBoolean();
                         FormatPortrait.IsChecked = !v.GetBoolean();
                     }
-                    if (st.TryGetProperty("formatCustomW", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    if (st.TryGetProperty("formatCustomW", out v) && v.ValueKind == JsonValueKind.Number)
                         FormatW.Text = Inv(v.GetDouble());
-                    if (st.TryGetProperty("formatCustomH", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    if (st.TryGetProperty("formatCustomH", out v) && v.ValueKind == JsonValueKind.Number)
                         FormatH.Text = Inv(v.GetDouble());
                     // This runs only after the format ID, orientation and custom size are all
                     // read.
                     UpdateFormatUi();
                     if (st.TryGetProperty("passmarksEnabled", out v)
-                        && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                        && v.ValueKind is JsonValueKind.True or JsonValueKind.False)
                         PassCheck.IsChecked = v.GetBoolean();
                     if (st.TryGetProperty("engraveText", out v)
-                        && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                        && v.ValueKind is JsonValueKind.True or JsonValueKind.False)
                         EngraveCheck.IsChecked = v.GetBoolean();
-                    SelectTag(TracerBox, st.TryGetProperty("tracingEngine", out v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() ?? "smoothFit" : "smoothFit");
+                    SelectTag(TracerBox, st.TryGetProperty("tracingEngine", out v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "smoothFit" : "smoothFit");
                     if (TracerBox.SelectedIndex < 0) TracerBox.SelectedIndex = 0;
                     // The count is clamped to 1..8, so 12 selects "8". A missing value selects
                     // "1".
-                    SelectTag(SubFoilBox, st.TryGetProperty("subFoilCount", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number
+                    SelectTag(SubFoilBox, st.TryGetProperty("subFoilCount", out v) && v.ValueKind == JsonValueKind.Number
                               ? Math.Clamp(v.GetInt32(), 1, 8).ToString() : "1");
                     if (SubFoilBox.SelectedIndex < 0) SubFoilBox.SelectedIndex = 0;
                     if (st.TryGetProperty("stableBridges", out v)
-                        && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                        && v.ValueKind is JsonValueKind.True or JsonValueKind.False)
                         StableCheck.IsChecked = v.GetBoolean();
-                    if (st.TryGetProperty("bridgeMaxSpanMM", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    if (st.TryGetProperty("bridgeMaxSpanMM", out v) && v.ValueKind == JsonValueKind.Number)
                         SpanSlider.Value = Math.Clamp(v.GetDouble(), 30, 120);
                     if (st.TryGetProperty("weedingLines", out v)
-                        && v.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                        && v.ValueKind is JsonValueKind.True or JsonValueKind.False)
                         WeedCheck.IsChecked = v.GetBoolean();
                     ReadSpraySettings(st);
-                    if (st.TryGetProperty("weedingGridMM", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    if (st.TryGetProperty("weedingGridMM", out v) && v.ValueKind == JsonValueKind.Number)
                         WeedGrid.Text = Inv(v.GetDouble());
-                    if (st.TryGetProperty("weedingGapMM", out v) && v.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    if (st.TryGetProperty("weedingGapMM", out v) && v.ValueKind == JsonValueKind.Number)
                         WeedGap.Text = Inv(v.GetDouble());
                     if (st.TryGetProperty("bleedPx", out v))
                         BleedSlider.Value = Math.Clamp(v.GetInt32(), 0, 5);
@@ -437,9 +437,9 @@ namespace AssWin
             if (res != 0) { Status.Text = Ass.LastError(); return; }
             // The count is stored as an int in Tag so SugPick_Click can read it back with a type
             // test.
-            SugEco.Content = $"Sparsam\n{sug[0]}"; (SugEco.Tag) = sug[0];
-            SugBal.Content = $"Ausgewogen\n{sug[1]}"; (SugBal.Tag) = sug[1];
-            SugDet.Content = $"Detailreich\n{sug[2]}"; (SugDet.Tag) = sug[2];
+            SugEco.Content = $"Sparsam\n{sug[0]}"; SugEco.Tag = sug[0];
+            SugBal.Content = $"Ausgewogen\n{sug[1]}"; SugBal.Tag = sug[1];
+            SugDet.Content = $"Detailreich\n{sug[2]}"; SugDet.Tag = sug[2];
             SuggestGrid.Visibility = Visibility.Visible;
             Status.Text = $"Empfehlung: {sug[1]} Farbebenen (ausgewogen)";
         }
