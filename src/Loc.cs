@@ -580,7 +580,7 @@ internal static class Loc
         {
             // A missing file, unreadable JSON, or an object with non-string values all throw and
             // end in the catch, which means German.
-            var d = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath));
+            var d = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SettingsPath));
             // Only the exact value "en" selects English. "EN", "de", a missing key or a JSON null
             // all give German.
             English = d != null && d.TryGetValue("language", out var lang) && lang == "en";
@@ -600,7 +600,7 @@ internal static class Loc
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
             // Replaces the whole file with just the language key, so any other key in it is not
             // kept.
-            File.WriteAllText(SettingsPath, System.Text.Json.JsonSerializer.Serialize(
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(
                 new Dictionary<string, string> { ["language"] = English ? "en" : "de" }));
         }
         catch { }

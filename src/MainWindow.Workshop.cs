@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WPoint = System.Windows.Point;
-using WMed = System.Windows.Media;
 
 namespace AssWin;
 
@@ -80,7 +78,7 @@ public partial class MainWindow : Window
             data.RiskCur = root.GetProperty("riskCur").GetDouble();
             data.RiskSug = root.GetProperty("riskSug").GetDouble();
             foreach (var p in root.GetProperty("hot").EnumerateArray())
-                data.Hot.Add(new WPoint(p[0].GetDouble(), p[1].GetDouble()));
+                data.Hot.Add(new Point(p[0].GetDouble(), p[1].GetDouble()));
         }
         // _ws is replaced only after every property has been read, so a missing key throws while
         // the previous analysis stays shown.
