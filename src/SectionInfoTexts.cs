@@ -14,7 +14,7 @@ namespace AssWin;
 public static class SectionTexts
 {
     // titleDe, textDe, titleEn, textEn
-    static readonly Dictionary<string, (string title,string body,string te,string be)[]> Data = new()
+    static readonly Dictionary<string, (string titleDe,string bodyDe,string titleEn,string bodyEn)[]> Data = new()
     {
         ["vorlage"] = new[]
         {
@@ -86,13 +86,12 @@ public static class SectionTexts
     /// throw KeyNotFoundException. Inside the static constructor that surfaces as
     /// TypeInitializationException and leaves the whole class unusable.
     /// </summary>
-    static (string title, string text, string te, string be) G(string key, string titleDe)
+    static (string titleDe, string bodyDe, string titleEn, string bodyEn) Entry(string key, string titleDe)
     {
         // Array.Find returns default when nothing matches, so a misspelled title gives a tuple of
         // four nulls instead of an error. Items would then produce an item with null title and
         // text.
-        var e = Array.Find(Data[key], x => x.title == titleDe);
-        return e; // (deTitle, deBody, enTitle, enBody)
+        return Array.Find(Data[key], x => x.titleDe == titleDe);
     }
 
     /// <summary>
@@ -100,27 +99,27 @@ public static class SectionTexts
     /// result is a new array of copied tuples, so later reassigning or filtering a base section
     /// leaves the composite unchanged.
     /// </summary>
-    internal static (string title,string body,string te,string be)[] ey(params (string key,string titleDe)[] p)
+    internal static (string titleDe,string bodyDe,string titleEn,string bodyEn)[] Compose(params (string key,string titleDe)[] p)
     {
-        return p.Select(q => G(q.key,q.titleDe)).ToArray();
+        return p.Select(q => Entry(q.key,q.titleDe)).ToArray();
     }
 
     /// <summary>
     /// Static field initializers run before this body, so Data already holds the base sections
     /// here. The order of the steps below matters. "material" copies two "farben" entries before
     /// "farben" drops them, and "extras" copies two "ebene" entries before "ebene" is replaced. If
-    /// either rebuild moved earlier, G would find nothing and fill those slots with all-null
+    /// either rebuild moved earlier, Entry would find nothing and fill those slots with all-null
     /// tuples.
     /// </summary>
     static SectionTexts()
     {
         // Zusammengesetzte Bereiche aus Einträgen der Basisbereiche
-        Data["material"] = ey(("motiv","Malgrund"),("motiv","Malgrund-Toleranz"),("motiv","Format"),("motiv","Hintergrund entfernen"),("motiv","Materialprofil"),("farben","Farbpalette"),("farben","Vektorisierung"));
-        Data["geometrie"] = ey(("motiv","Motivbreite / Rahmen"),("stege","Stegbreite / Steg-Stil"),("stege","Stabile Stege / Abstand"),("stege","Max. Steglänge"),("passmarken","Passmarken setzen"),("passmarken","Überschnitt"));
+        Data["material"] = Compose(("motiv","Malgrund"),("motiv","Malgrund-Toleranz"),("motiv","Format"),("motiv","Hintergrund entfernen"),("motiv","Materialprofil"),("farben","Farbpalette"),("farben","Vektorisierung"));
+        Data["geometrie"] = Compose(("motiv","Motivbreite / Rahmen"),("stege","Stegbreite / Steg-Stil"),("stege","Stabile Stege / Abstand"),("stege","Max. Steglänge"),("passmarken","Passmarken setzen"),("passmarken","Überschnitt"));
         // One entry may sit in several composites. "Passmarken setzen" appears in both "geometrie"
         // and "fertigung".
-        Data["fertigung"] = ey(("stege","Teilung A/B (Split)"),("passmarken","Passmarken setzen"),("passmarken","Folien je Teil"),("klebefolie","Klebefolien-Modus"),("klebefolie","Entgitter-Linien"),("motiv","Bleach-Modus"),("passmarken","Beschriftung gravieren"));
-        Data["extras"] = ey(("ebene","Hell → Dunkel sortieren"),("ebene","Voreinstellungen"));
+        Data["fertigung"] = Compose(("stege","Teilung A/B (Split)"),("passmarken","Passmarken setzen"),("passmarken","Folien je Teil"),("klebefolie","Klebefolien-Modus"),("klebefolie","Entgitter-Linien"),("motiv","Bleach-Modus"),("passmarken","Beschriftung gravieren"));
+        Data["extras"] = Compose(("ebene","Hell → Dunkel sortieren"),("ebene","Voreinstellungen"));
         // Spray: „Sprühprofil aus Foto“ ergänzen
         Data["spray"] = Data["spray"].Concat(new (string,string,string,string)[]{
             ("Sprühprofil aus Foto","Foto deines gesprühten Ergebnisses laden (frontal, gleichmäßig beleuchtet). Weichheit, Körnung und Spritzer werden passend eingestellt und als „Mein Profil“ gespeichert. Richtwert.","Spray profile from photo","Load a photo of your sprayed result (frontal, evenly lit). Softness, grain and spatter are set to match and saved as “My profile”. Guide value.")
@@ -143,7 +142,7 @@ public static class SectionTexts
         };
         // Must stay after the "material" build, which needs these two entries. Filtering by German
         // title leaves "farben" with 4 of its 6 entries.
-        Data["farben"] = Data["farben"].Where(x => x.title != "Farbpalette" && x.title != "Vektorisierung").ToArray(); // stehen unter "material"
+        Data["farben"] = Data["farben"].Where(x => x.titleDe != "Farbpalette" && x.titleDe != "Vektorisierung").ToArray(); // stehen unter "material"
         // Appends two toolbar entries, so "vorlage" grows from 2 to 4 entries.
         Data["vorlage"] = Data["vorlage"].Concat(new (string,string,string,string)[]{
             ("Stege / Steg zurück","„Stege“ schaltet das Setzen manueller Stege ein: erst Start-, dann Endpunkt auf einer Kontur anklicken. „Steg zurück“ nimmt den letzten Steg der aktiven Ebene wieder weg.","Bridges / Undo bridge","“Bridges” turns on placing manual bridges: click a start, then an end point on a contour. “Undo bridge” removes the last bridge of the active layer."),
