@@ -75,7 +75,7 @@ internal static class SubstrateTexture
         int n = s == "canvas" ? 480 : TileSize;   // płótno: 480 px, wielokrotność okresów nici 4/6/10
         var px = new byte[n * n * 4];
         bool wood = s == "wood" || s == "walnut";
-        var (pr, pgG, pb) = s switch
+        var (pr, pg, pb) = s switch
         {
             "wood" => (0.80, 0.66, 0.47),
             "walnut" => (0.43, 0.30, 0.20),
@@ -115,9 +115,9 @@ internal static class SubstrateTexture
                     bool even = (tx + ty) % 2 == 0;
                     double sa = even ? hx : hy, sb = even ? hy : hx;
                     // Per-thread brightness jitter: per column in even cells, per row in odd ones.
-                    double kxx = even ? Hash(tx, 0, 11) : Hash(0, ty, 12);
+                    double jitter = even ? Hash(tx, 0, 11) : Hash(0, ty, 12);
                     double grain = Noise(u, v, 40, 40, 13);   // nierówności przędzy
-                    k = 0.80 + 0.22 * sa + 0.04 * sb + 0.10 * (kxx - 0.5) + 0.07 * (grain - 0.5);
+                    k = 0.80 + 0.22 * sa + 0.04 * sb + 0.10 * (jitter - 0.5) + 0.07 * (grain - 0.5);
                 }
                 else if (s == "white")
                 {
@@ -150,7 +150,7 @@ internal static class SubstrateTexture
                 int idx = (j * n + i) * 4;
                 // k can push a channel outside 0..1, so the value is clamped before the byte cast.
                 px[idx] = (byte)Math.Clamp(pb * k * 255, 0, 255);      // BGR
-                px[idx + 1] = (byte)Math.Clamp(pgG * k * 255, 0, 255);
+                px[idx + 1] = (byte)Math.Clamp(pg * k * 255, 0, 255);
                 px[idx + 2] = (byte)Math.Clamp(pr * k * 255, 0, 255);
                 px[idx + 3] = 255;
             }
