@@ -39,12 +39,12 @@ public partial class MainWindow : Window
     /// die Prüfung vor dem Export (findings).</summary>
     private void WriteReport(string path, List<string> findings)
     {
-        var a = new PdfPage { pdf = new PdfWriter() };
-        PdfNewPage(ref a);
+        var page = new PdfPage { pdf = new PdfWriter() };
+        PdfNewPage(ref page);
         (double, double, double) head = (0.15, 0.3, 0.55);
-        void Heading(string s) { a.y += 8; PdfWriteWrapped(Loc.T(s), size: 12, bold: true, col: head, a: ref a); }
+        void Heading(string s) { page.y += 8; PdfWriteWrapped(Loc.T(s), size: 12, bold: true, col: head, page: ref page); }
 
-        PdfWriteWrapped(Loc.T("Projekt-Bericht · ") + _lastBase, size: 16, bold: true, a: ref a);
+        PdfWriteWrapped(Loc.T("Projekt-Bericht · ") + _lastBase, size: 16, bold: true, page: ref page);
 
         Heading("ECKDATEN");
         string mode = BleachCheck.IsChecked == true ? "Bleach (eine Schablone)"
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             Loc.T("Schnittzeit ca. ") + $"{cutSec / 60} min {cutSec % 60:00} s",
             Loc.T("Sprühpistole / Düse: ") + Loc.T((SprayGunBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "–"),
         })
-            PdfWriteWrapped(s, a: ref a);
+            PdfWriteWrapped(s, page: ref page);
 
         Heading("FOLIEN IN SPRÜHREIHENFOLGE");
         for (int i = 0; i < _ws.Layers.Count; i++)
@@ -70,23 +70,23 @@ public partial class MainWindow : Window
             var l = _ws.Layers[i];
             var (r, g, b) = LayerRgb(i);
             PdfWriteWrapped($"{i + 1}. {LayerDisplayName(i)} (#{r:X2}{g:X2}{b:X2}) ≈ {Fmt(l.Ml, "0.0")} ml"
-                            + Loc.T(OversprayText(l, i)), bold: true, a: ref a);
+                            + Loc.T(OversprayText(l, i)), bold: true, page: ref page);
             string recipe = LayerRecipe(i);
-            if (recipe != "") PdfWriteWrapped(recipe, x: 55, width: 500, a: ref a);
+            if (recipe != "") PdfWriteWrapped(recipe, x: 55, width: 500, page: ref page);
             // Einfache Näherung: K aus dem hellsten Kanal, C/M/Y aus dem Rest.
             double k = 1 - Math.Max(r, Math.Max(g, b)) / 255.0;
             string P(int v) => Fmt(k >= 1 ? 0 : (1 - v / 255.0 - k) / (1 - k) * 100, "0");
             PdfWriteWrapped(Loc.T("Mischung (CMYK-Näherung): ")
-                            + $"C {P(r)} % · M {P(g)} % · Y {P(b)} % · K {Fmt(k * 100, "0")} %", x: 55, width: 500, a: ref a);
+                            + $"C {P(r)} % · M {P(g)} % · Y {P(b)} % · K {Fmt(k * 100, "0")} %", x: 55, width: 500, page: ref page);
         }
 
         Heading("KOSTEN");
-        PdfWriteWrapped(CostText(), a: ref a);
+        PdfWriteWrapped(CostText(), page: ref page);
 
         Heading("PRÜFUNG");
-        if (findings.Count == 0) PdfWriteWrapped(Loc.T("Keine Auffälligkeiten."), a: ref a);
-        foreach (var f in findings) PdfWriteWrapped("– " + f, a: ref a);
+        if (findings.Count == 0) PdfWriteWrapped(Loc.T("Keine Auffälligkeiten."), page: ref page);
+        foreach (var f in findings) PdfWriteWrapped("– " + f, page: ref page);
 
-        a.pdf.Save(path);
+        page.pdf.Save(path);
     }
 }

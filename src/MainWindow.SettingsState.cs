@@ -37,21 +37,21 @@ public partial class MainWindow : Window
 
     private static readonly string[] ConvertExt = { ".jpg", ".jpeg", ".jpe", ".jfif", ".bmp", ".tif", ".tiff", ".gif" };
 
-    private static void PdfNewPage(ref PdfPage a) { a.pdf.NewPage(); a.y = 40; }
+    private static void PdfNewPage(ref PdfPage page) { page.pdf.NewPage(); page.y = 40; }
     private static void PdfWriteWrapped(string s, [Optional, DefaultParameterValue(40d)] double x,
         [Optional, DefaultParameterValue(10d)] double size, [Optional, DefaultParameterValue(false)] bool bold,
-        [Optional] (double r, double g, double b)? col, [Optional, DefaultParameterValue(515d)] double width, ref PdfPage a)
+        [Optional] (double r, double g, double b)? col, [Optional, DefaultParameterValue(515d)] double width, ref PdfPage page)
     {
         foreach (var ln in Wrap(s, size, width))
         {
             // Each wrapped line gets a height of size plus 4. A new page starts when the next line
             // would cross the 40-unit bottom margin of the 842-unit page, so a long string can
             // span several pages.
-            if (a.y + size + 4 > 842 - 40) PdfNewPage(ref a);
-            // Here a.y counts down from the top, so 842 - a.y - size turns it into a position
+            if (page.y + size + 4 > 842 - 40) PdfNewPage(ref page);
+            // Here page.y counts down from the top, so 842 - page.y - size turns it into a position
             // measured from the bottom.
-            a.pdf.Text(x, 842 - a.y - size, ln, size, bold, col);
-            a.y += size + 4;
+            page.pdf.Text(x, 842 - page.y - size, ln, size, bold, col);
+            page.y += size + 4;
         }
     }
 }
