@@ -81,7 +81,7 @@ namespace AssWin
                 }
             }
             // Maskenstriche entfernen
-            SetMaskStrokes(new List<(double X, double Y, double Radius, bool Erase)>());
+            SetMaskStrokes(new List<(double X, double Y, double Radius, bool Add)>());
             UpdateLabels();
             UpdateInfo();
             UpdateAdhesiveState();
