@@ -7,7 +7,7 @@ using System.Windows.Media;
 
 /// <summary>
 /// Podgląd maski: dokonane pociągnięcia (dodające lub usuwające) i aktualny zasięg pędzla.
-/// Bez wpływu na wynik (czysta warstwa nakładki, ImgW/ImgH jak w EtchOverlay).
+/// Bez wpływu na wynik (czysta warstwa nakładki, ImgW/ImgH jak w FormatOverlay).
 /// </summary>
 public class MaskOverlay : FrameworkElement
 {

@@ -19,7 +19,7 @@ internal static class SubstrateTexture
     /// <summary>Okres nici płótna (px) dla wybranej gęstości splotu.</summary>
     private static int CanvasThread(int weave) => weave switch { 0 => 4, 2 => 10, _ => 6 };
 
-    /// <summary>Pędzel płytki (Id z Substrates.All); nieznany Id daje płaski jasnoszary kolor.</summary>
+    /// <summary>Pędzel płytki (Id jak w SubstrateBox); nieznany Id daje płaski jasnoszary kolor.</summary>
     public static Brush For(string substrate)
     {
         // An unknown Id returns a new, uncached flat brush on every call.
